@@ -403,7 +403,7 @@ namespace Dalie64.DcaApp
                 theInstanceNum = iKoInstances - iOldInstances;
                 while (--theInstanceNum >= 0)
                 {
-                    if (mItems[iOldInstances + theInstanceNum].CommissionFlag <= InputInstance.EtsCommissionFlagEnum.Unplaced)
+                    if (mItems[iOldInstances + theInstanceNum].CommissionFlag <= ControllerItem.CommissioningFlag.Unplaced)
                     {
                         freeInstanceNr = theInstanceNum;
                         break;
@@ -441,7 +441,7 @@ namespace Dalie64.DcaApp
                         IEtsInput localItem = mItems[iCount];
                         // Only slots flagged Ignored or higher are carried over; all others are
                         // dropped and their places refilled with fresh unassigned instances.
-                        if ((localItem != null) && (localItem.CommissionFlag >= InputInstance.EtsCommissionFlagEnum.Ignored))
+                        if ((localItem != null) && (localItem.CommissionFlag >= ControllerItem.CommissioningFlag.Ignored))
                         {
                             // Slots are read as button-major with the old instance count as
                             // stride; e.g. with 3 old instances, slot 7 is instance 1 of button 2.

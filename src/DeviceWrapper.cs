@@ -585,7 +585,7 @@ namespace Dalie64.DcaApp {
             // either direction. For example, going from 298 to 303 raises it, and going from 303
             // to 305 does not.
             if ((mTplCmdCount >= MAX_TPL_COMMANDS) != _old) {
-                this.NotifyPropertyChanged("TemplateCountExceeded");
+                this.NotifyPropertyChanged("TemplateCountExceeds");
             }
         }
 
@@ -623,7 +623,7 @@ namespace Dalie64.DcaApp {
             }
         }
         public bool HasNoTemplates {
-            get => mFirmware.IsValid && !mFirmware.HasTemplates;
+            get => (mFirmware = mChannelManager.GetFirmware(null)).IsValid && !mFirmware.HasTemplates;
         }
         #endregion
 
@@ -1102,7 +1102,7 @@ namespace Dalie64.DcaApp {
                 theIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_INITIALIZE_OBJECTS", "Initialize Objects"));
                 XmlAttribute attr = xmlNode.Attributes[XML_ATTR_CANRESTORE];
                 XmlElement nlst;
-                bool canRestore;
+                bool canRestore = true;
                 if (attr != null && attr.Value != null) {
                     bool.TryParse(attr.Value, out canRestore);
                 }
@@ -1368,7 +1368,7 @@ namespace Dalie64.DcaApp {
                     NotifyPropertyChanged("ActiveTemplate");
                 }
                 #endregion
-                CanRestore = true;
+                CanRestore = canRestore;
             }
             catch (Exception _ex) {
                 theIndicator.ShowMessageBox(_ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Fatal Error"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
@@ -2373,7 +2373,7 @@ namespace Dalie64.DcaApp {
                             mTemplateItems[i].SetMembers(bytesColourC_Assign, i);
                             mTemplateItems[i].IsDirty = false;
                         }
-                        UpdateTplCmdCount(pos, true);
+                        UpdateTplCmdCount(mTemplateItems.Sum(t => t.Commands.Count), true);
                         HasDirtyTemplate = false;
                     })); 
                 }

@@ -1,0 +1,167 @@
+using System.Collections.Generic;
+using System.Xml;
+using Knx.Ets.Sdk.Project;
+using ColorValueType = WpfColorPicker.Base.ColorValueType;
+
+namespace Dalie64.DcaApp
+{
+    /// <summary>
+    /// Common base of the planned channels (ECG) and groups: index, name and the ETS parameters
+    /// that plan them.
+    /// </summary>
+    public abstract class ControllerItem : CommonViewModel
+    {
+        /// <summary>
+        /// Attribute holding an element's index in the XML sections
+        /// </summary>
+        public static readonly string XML_ATTR_INDEX = "index";
+
+        /// <summary>
+        /// Commissioning state of a planned item. Items at or above Unassigned hold an active link
+        /// on the device; free slots are at most Unplaced.
+        /// </summary>
+        public enum CommissioningFlag
+        {
+            NotPresent,
+            NotAssigned,
+            Backup,
+            Unplaced,
+            Ignored,
+            Unassigned,
+            PlanUnassign,
+            PlanAssign,
+            PlanExchange,
+            Assigned
+        }
+
+        /// <summary>
+        /// The device the item belongs to
+        /// </summary>
+        protected readonly DeviceWrapper mDevice;
+
+        /// <summary>
+        /// The item's ETS parameters by normalised name
+        /// </summary>
+        protected readonly Dictionary<string, ParameterInstanceRef> mParameters = new Dictionary<string, ParameterInstanceRef>();
+
+        private string mDescription;
+
+        protected ControllerItem(DeviceWrapper theDevice, int theIndex)
+        {
+            mDevice = theDevice;
+            Index = theIndex;
+        }
+
+        /// <summary>
+        /// Gets the 0-based index of the item
+        /// </summary>
+        public int Index { get; }
+
+        /// <summary>
+        /// Gets the 1-based number shown to the user
+        /// </summary>
+        public int Number => Index + 1;
+
+        /// <summary>
+        /// Gets or sets the name of the item
+        /// </summary>
+        public virtual string Description
+        {
+            get => mDescription;
+            set
+            {
+                if (value != mDescription)
+                {
+                    mDescription = value;
+                    NotifyPropertyChanged(nameof(Description));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets the colour kind planned for the item; None means no colour setting
+        /// </summary>
+        public abstract ColorValueType DefaultColorType { get; }
+
+        /// <summary>
+        /// Resets the item to its planned state
+        /// </summary>
+        public abstract void Init();
+
+        /// <summary>
+        /// Reads the item from its XML element
+        /// </summary>
+        public abstract void InitWithXml(DeviceWrapper theDevice, XmlElement theElement);
+
+        /// <summary>
+        /// Writes the item as an XML element
+        /// </summary>
+        public abstract XmlNode ToXml(DeviceWrapper theDevice, XmlDocument theDoc);
+
+        /// <summary>
+        /// Takes an ETS parameter of the item (normalised name) and follows its changes
+        /// </summary>
+        /// <returns>the parameter stored under that name</returns>
+        public ParameterInstanceRef AddParameter(string theName, ParameterInstanceRef theParameter, DeviceWrapper theDevice)
+        {
+            if (theParameter == null || string.IsNullOrEmpty(theName))
+                return null;
+            if (mParameters.TryGetValue(theName, out ParameterInstanceRef old))
+            {
+                if (old == theParameter)
+                    return old;
+                old.ValueChanged -= EtsParameter_ValueChanged;
+            }
+            mParameters[theName] = theParameter;
+            theParameter.ValueChanged += EtsParameter_ValueChanged;
+            if (theParameter.IsActive && theParameter.Value != null)
+                ApplyParameter(theName, theParameter.Value);
+            return theParameter;
+        }
+
+        public override void Dispose()
+        {
+            foreach (ParameterInstanceRef p in mParameters.Values)
+                p.ValueChanged -= EtsParameter_ValueChanged;
+            mParameters.Clear();
+            base.Dispose();
+        }
+
+        /// <summary>
+        /// Takes the value of one ETS parameter into the item
+        /// </summary>
+        protected abstract void ApplyParameter(string theName, object theValue);
+
+        /// <summary>
+        /// Takes the values of all active ETS parameters into the item again
+        /// </summary>
+        protected void ApplyParameters()
+        {
+            foreach (KeyValuePair<string, ParameterInstanceRef> p in mParameters)
+            {
+                if (p.Value.IsActive && p.Value.Value != null)
+                    ApplyParameter(p.Key, p.Value.Value);
+            }
+        }
+
+        /// <summary>
+        /// Gets whether the item is planned through the named ETS parameter
+        /// </summary>
+        protected bool HasParameter(string theName) => mParameters.ContainsKey(theName);
+
+        /// <summary>
+        /// Reads an int attribute; the default when it is missing or not a number
+        /// </summary>
+        protected static int IntAttribute(XmlElement theElement, string theName, int theDefault)
+        {
+            return int.TryParse(theElement.GetAttribute(theName), out int value) ? value : theDefault;
+        }
+
+        private bool EtsParameter_ValueChanged(object sender, ValueChangedEventArgs e)
+        {
+            if (e.Parameter.Value != null)
+                ApplyParameter(Utils.ExtractParamName(e.Parameter), e.Parameter.Value);
+            return true;
+        }
+    }
+}
