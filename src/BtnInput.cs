@@ -451,7 +451,7 @@ namespace Dalie64.DcaApp
                             // moves to the new stride; e.g. slot 7 with 3 old and 5 new instances
                             // lands on 5*2+1 = 11.
                             int iCalcIndex = (mNumberOfInstances * iNewKeyNo) +
-                                             (iOldKeyNo <= mNumberOfInstances ?
+                                             (iOldKeyNo < mNumberOfInstances ?
                                                 iOldKeyNo :
                                                 findFreeInstanceIndex(iNewKeyNo, iOldKeyNo));
                             // A slot whose target lies past the new size or is already taken loses
@@ -500,6 +500,8 @@ namespace Dalie64.DcaApp
                     foreach (IEtsInput item in mItems)
                         ((EtsInstance) item).NotifyPositionChanged();
                 }
+                mOldNumberOfButtons = mNumberOfButtons;
+                mOldNumberOfInstances = mNumberOfInstances;
             }
         }
 

@@ -30,6 +30,12 @@ namespace Dalie64.DcaApp
                 doc.LoadXml(BaseDevice.PluginData);
                 Device.Initialize(doc.DocumentElement, theIndicator, doc.DocumentElement.GetAttribute("type"));
             }
+            else
+            {
+                // without stored data the push buttons size their slots from the ETS parameters
+                foreach (BtnInput item in Device.PBs)
+                    item.InitProperties();
+            }
             Device.IsInitialized = true;
         }
 

@@ -26,10 +26,8 @@ namespace Dalie64.DcaApp
         /// </summary>
         public const int UNASSIGNED_ADDR = 0xFF;
 
-        /// <summary>
-        /// DALI device type of colour control gear (DT-8)
-        /// </summary>
-        public const int TYPE_COLOUR = 8;
+        // DALI device type of colour control gear (DT-8)
+        private const int TYPE_COLOUR = 8;
 
         private const string XML_NODE = "DevECG";
         private const string XML_ATTR_TYPE = "type";

@@ -856,14 +856,14 @@ namespace Dalie64.DcaApp {
                                 _index = (theItemRef & 0xF0) >> 4;
                                 // Indices past the count wrap modulo the count. A count of zero
                                 // maps to 0.
-                                if (_index > this.MDs[theTypeIndex].NumberOfPresence) {
+                                if (_index >= this.MDs[theTypeIndex].NumberOfPresence) {
                                     _index = (this.MDs[theTypeIndex].NumberOfPresence == 0) ? 0 : _index % this.MDs[theTypeIndex].NumberOfPresence;
                                 }
                             }
                         } else {
                             if (this.MDs[theTypeIndex].SensorsAvailable != Dalie64.DcaApp.MdInput.MdType.MotionOnly) {
                                 _index = (theItemRef & 0xF0) >> 4;
-                                if (_index > this.MDs[theTypeIndex].NumberOfBrightness) {
+                                if (_index >= this.MDs[theTypeIndex].NumberOfBrightness) {
                                     _index = (this.MDs[theTypeIndex].NumberOfBrightness == 0) ? 0 : _index % this.MDs[theTypeIndex].NumberOfBrightness;
                                 }
                                 // Brightness items follow all presence items in InputItems. For
@@ -1790,10 +1790,10 @@ namespace Dalie64.DcaApp {
                 foreach (MdInput motion in MDs) {
                     if (motion != null && motion.MaxMeasuredValue != motion.MinMeasuredValue && motion.MaxMeasuredValue != 65535) {
                         ConstLightProp _data = new ConstLightProp() {
-                            ValMin = motion.MinLightValue,
+                            ValMin = (byte)Math.Round(motion.MinLightValue * 255D / 100),
                             MeasuredMin = (ushort)(((motion.MinMeasuredValue & 0xFF00) >> 8) | ((motion.MinMeasuredValue & 0xFF) << 8)),
                             BrightnessMin = (ushort)(((motion.MinBrightnessValue & 0xFF00) >> 8) | ((motion.MinBrightnessValue & 0xFF) << 8)),
-                            ValMax = motion.MaxLightValue,
+                            ValMax = (byte)Math.Round(motion.MaxLightValue * 255D / 100),
                             MeasuredMax = (ushort)(((motion.MaxMeasuredValue & 0xFF00) >> 8) | ((motion.MaxMeasuredValue & 0xFF) << 8)),
                             BrightnessMax = (ushort)(((motion.MaxBrightnessValue & 0xFF00) >> 8) | ((motion.MaxBrightnessValue & 0xFF) << 8))
                         };

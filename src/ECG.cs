@@ -10,10 +10,8 @@ namespace Dalie64.DcaApp
     /// </summary>
     public class ECG : ControllerItem, IComparable<ECG>
     {
-        /// <summary>
-        /// Short address value meaning "no device ECG"
-        /// </summary>
-        public const int NO_ADDRESS = 0xFF;
+        // short address value meaning "no device ECG"
+        private const int NO_ADDRESS = 0xFF;
 
         private const string XML_NODE = "ECG";
         private const string XML_ATTR_STATE = "state";
@@ -63,11 +61,6 @@ namespace Dalie64.DcaApp
         /// Gets the group index of the channel: its group, or GROUP_SINGLE
         /// </summary>
         public int GroupIndex => mGroup != null ? mGroup.Index : Group.GROUP_SINGLE;
-
-        /// <summary>
-        /// Gets the colour setting planned for the channel itself
-        /// </summary>
-        public ColorSettings ColorSetting => mColorSetting;
 
         public override ColorValueType DefaultColorType => Group.ToColorValueType(mColorSetting);
 
@@ -353,7 +346,6 @@ namespace Dalie64.DcaApp
             if (theSetting != mColorSetting)
             {
                 mColorSetting = theSetting;
-                NotifyPropertyChanged(nameof(ColorSetting));
                 NotifyPropertyChanged(nameof(DefaultColorType));
             }
         }
@@ -361,8 +353,8 @@ namespace Dalie64.DcaApp
 
         public override void Dispose()
         {
-            UnlinkGroup();
             OnAfterParameterChanged = null;
+            UnlinkGroup();
             mDeviceEcg = null;
             base.Dispose();
         }

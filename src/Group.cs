@@ -87,7 +87,7 @@ namespace Dalie64.DcaApp
         /// <summary>
         /// Maps a group index to the group byte of an ECG property record (inverse of ToIndex)
         /// </summary>
-        public static byte ToRaw(int theGroupIndex)
+        internal static byte ToRaw(int theGroupIndex)
         {
             if (theGroupIndex >= 0 && theGroupIndex <= GROUP_SINGLE)
                 return (byte)theGroupIndex;

@@ -61,9 +61,14 @@ namespace EtsHost
             foreach (var (name, value) in new (string, object)[] {
                 ("NumECGs", 64), ("NumMDs", 16), ("EnablePushButtons", 1), ("DisableGenericInputs", 0),
                 ("Group_1_Description", "Hall"), ("ECG_1_Description", "Hall left"), ("ECG_2_Description", "Hall right"),
-                ("MD_1_Description", "Corridor"), ("PB_1_Description", "Entrance"), ("PB_1_NumButtons", 2), ("PB_1_NumInstances", 1),
-                ("TPL_1_Mode", 1) })
+                ("ECG_1_Type", 6), ("ECG_1_Group", 1), ("ECG_2_Type", 6), ("ECG_2_Group", 1),
+                ("MD_1_Description", "Corridor"), ("PB_1_Description", "Entrance"), ("TPL_1_Mode", 1) })
                 device.Parameters.Add(new ParameterInstanceRef(name, value));
+            for (int i = 1; i <= BtnInput.MAX_BTN_COUNT; i++)
+            {
+                device.Parameters.Add(new ParameterInstanceRef($"PB_{i}_NumButtons", 2));
+                device.Parameters.Add(new ParameterInstanceRef($"PB_{i}_NumInstances", 1));
+            }
             ChannelManager manager = new ChannelManager(new PluginContext(new EtsProject("Demo"), device, ui), ui);
             DeviceWrapper d = manager.Device;
 

@@ -263,15 +263,14 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Theory]
-        [InlineData("//devecgs/DevECG[@index='1']", "group", "3", Flag.PlanAssign)]
-        [InlineData("//ecgs/ECG[@index='0']", "device", "255", Flag.NotAssigned)]
-        [InlineData("//ecgs/ECG[@index='0']", "state", "NotPresent", Flag.Unassigned)]
-        [InlineData("//ecgs/ECG[@index='1']", "state", "PlanAssign", Flag.NotPresent)]
-        public void InitializeNormalisesTheLoadedStateFlags(string element, string attribute, string value, Flag expected)
+        [InlineData("//devecgs/DevECG[@index='1']", "group", "3", 0, Flag.PlanAssign)]
+        [InlineData("//ecgs/ECG[@index='0']", "device", "255", 0, Flag.NotAssigned)]
+        [InlineData("//ecgs/ECG[@index='0']", "state", "NotPresent", 0, Flag.Unassigned)]
+        [InlineData("//ecgs/ECG[@index='1']", "state", "PlanAssign", 1, Flag.NotPresent)]
+        public void InitializeNormalisesTheLoadedStateFlags(string element, string attribute, string value, int index, Flag expected)
         {
             (_, XmlDocument doc) = SavedAssigned();
             ((XmlElement)doc.SelectSingleNode(element)).SetAttribute(attribute, value);
-            int index = element.Contains("ECG[@index='1']") ? 1 : 0;
 
             TestHost host = TestHost.Create(4, doc.OuterXml, ("ECG_1_Type", 6), ("ECG_1_Group", 2));
             Assert.Equal(expected, host.Device.ECGs[index].StateFlag);
