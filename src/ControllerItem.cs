@@ -84,21 +84,6 @@ namespace Dalie64.DcaApp
         public abstract ColorValueType DefaultColorType { get; }
 
         /// <summary>
-        /// Resets the item to its planned state
-        /// </summary>
-        public abstract void Init();
-
-        /// <summary>
-        /// Reads the item from its XML element
-        /// </summary>
-        public abstract void InitWithXml(DeviceWrapper theDevice, XmlElement theElement);
-
-        /// <summary>
-        /// Writes the item as an XML element
-        /// </summary>
-        public abstract XmlNode ToXml(DeviceWrapper theDevice, XmlDocument theDoc);
-
-        /// <summary>
         /// Takes an ETS parameter of the item (normalised name) and follows its changes
         /// </summary>
         /// <returns>the parameter stored under that name</returns>

@@ -192,7 +192,7 @@ namespace Dalie64.DcaApp
         /// <summary>
         /// Drops the device link and takes type, group, colour and name from the ETS parameters again
         /// </summary>
-        public override void Init()
+        public void Init()
         {
             ApplyParameters();
             InitSync();
@@ -214,7 +214,7 @@ namespace Dalie64.DcaApp
         /// Writes index, state flag, short address, device link index (255 none), name, and the
         /// planned type, group index and colour setting
         /// </summary>
-        public override XmlNode ToXml(DeviceWrapper theDevice, XmlDocument theDoc)
+        public XmlNode ToXml(DeviceWrapper theDevice, XmlDocument theDoc)
         {
             XmlElement element = theDoc.CreateElement(XML_NODE);
             element.SetAttribute(XML_ATTR_INDEX, Index.ToString());
@@ -233,7 +233,7 @@ namespace Dalie64.DcaApp
         /// the device ECG's ETS index (Initialize compares the two). Type, group and colour are taken
         /// only where no ETS parameter plans them.
         /// </summary>
-        public override void InitWithXml(DeviceWrapper theDevice, XmlElement theElement)
+        public void InitWithXml(DeviceWrapper theDevice, XmlElement theElement)
         {
             ReadPlan(theDevice, theElement);
             if (Enum.TryParse(theElement.GetAttribute(XML_ATTR_STATE), out CommissioningFlag flag))

@@ -70,11 +70,6 @@ namespace Dalie64.DcaApp
         }
 
         /// <summary>
-        /// Controller of the slot
-        /// </summary>
-        public EtsInputController Owner { get { return mOwner; } }
-
-        /// <summary>
         /// Position in the controller's list
         /// </summary>
         public int Index { get { return mIndex; } }

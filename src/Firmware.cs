@@ -11,17 +11,12 @@ namespace Dalie64.DcaApp
         {
             IsValid = theVersion != null && theVersion.Length >= 2;
             if (IsValid)
-            {
                 Major = theVersion[0];
-                Minor = theVersion[1];
-            }
         }
 
         public bool IsValid { get; }
 
         public int Major { get; }
-
-        public int Minor { get; }
 
         public bool HasSceneKnxMap => IsValid && Major >= 2;
 

@@ -298,7 +298,7 @@ namespace Dalie64.DcaApp
         /// <summary>
         /// Clears the status data and takes the ETS parameters again
         /// </summary>
-        public override void Init()
+        public void Init()
         {
             LifeTimeExceeded = false;
             Value = 0;
@@ -315,7 +315,7 @@ namespace Dalie64.DcaApp
         /// <summary>
         /// Writes index, name, colour setting and coupled group
         /// </summary>
-        public override XmlNode ToXml(DeviceWrapper theDevice, XmlDocument theDoc)
+        public XmlNode ToXml(DeviceWrapper theDevice, XmlDocument theDoc)
         {
             XmlElement element = theDoc.CreateElement(XML_NODE);
             element.SetAttribute(XML_ATTR_INDEX, Index.ToString());
@@ -329,7 +329,7 @@ namespace Dalie64.DcaApp
         /// Reads the element written by ToXml (also used for the old format). Colour setting and
         /// coupled group are taken only where no ETS parameter plans them.
         /// </summary>
-        public override void InitWithXml(DeviceWrapper theDevice, XmlElement theElement)
+        public void InitWithXml(DeviceWrapper theDevice, XmlElement theElement)
         {
             if (theElement.HasAttribute(XML_ATTR_DESCRIPTION))
                 Description = theElement.GetAttribute(XML_ATTR_DESCRIPTION);

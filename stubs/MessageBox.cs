@@ -12,7 +12,6 @@ namespace System.Windows
 
     public enum MessageBoxImage
     {
-        None = 0,
         Hand = 16,
         Warning = 48,
         Asterisk = 64
@@ -20,7 +19,6 @@ namespace System.Windows
 
     public enum MessageBoxResult
     {
-        None = 0,
         OK = 1,
         Cancel = 2,
         Yes = 6,

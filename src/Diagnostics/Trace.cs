@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace Dalie64.Diagnostics
 {
     /// <summary>

@@ -49,14 +49,6 @@ namespace Dalie64.DcaApp.Templates
         public TplFunc CmdFunc { get; }
 
         /// <summary>
-        /// The 4 value bytes of the function (level, or raw colour)
-        /// </summary>
-        public byte[] Value
-        {
-            get { return mValue; }
-        }
-
-        /// <summary>
         /// Fade time of the command
         /// </summary>
         public ColourFadeIn FadeTime { get; private set; }
