@@ -249,6 +249,7 @@ namespace Dalie64.DcaApp.Tests
             XmlDocument again = dw.Serialize();
             foreach (string section in new[] { "groups", "devecgs", "ecgs" })
                 Assert.Equal(doc.DocumentElement[section].OuterXml, again.DocumentElement[section].OuterXml);
+            Assert.Equal(doc.DocumentElement.GetAttribute("CanRestore"), again.DocumentElement.GetAttribute("CanRestore"));
         }
 
         [Fact]
