@@ -90,8 +90,11 @@ namespace Dalie64.DcaApp
         {
             if (mFirmware == null || !mFirmware.IsValid)
             {
-                using (DeviceConnection _connection = GetConnection(Device.ObjIndex, true))
-                    mFirmware = new Firmware((connection ?? _connection).ReadVersion());
+                if (connection != null)
+                    mFirmware = new Firmware(connection.ReadVersion());
+                else
+                    using (DeviceConnection _connection = GetConnection(Device.ObjIndex, true))
+                        mFirmware = new Firmware(_connection.ReadVersion());
             }
             return mFirmware;
         }

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Xml;
 using Knx.Ets.Sdk.Project;
 using ColorValueType = WpfColorPicker.Base.ColorValueType;
 
@@ -42,7 +40,7 @@ namespace Dalie64.DcaApp
         /// <summary>
         /// The item's ETS parameters by normalised name
         /// </summary>
-        protected readonly Dictionary<string, ParameterInstanceRef> mParameters = new Dictionary<string, ParameterInstanceRef>();
+        private readonly EtsInputController.ParameterTable mParameters;
 
         private string mDescription;
 
@@ -50,6 +48,7 @@ namespace Dalie64.DcaApp
         {
             mDevice = theDevice;
             Index = theIndex;
+            mParameters = new EtsInputController.ParameterTable(EtsParameter_ValueChanged);
         }
 
         /// <summary>
@@ -84,30 +83,22 @@ namespace Dalie64.DcaApp
         public abstract ColorValueType DefaultColorType { get; }
 
         /// <summary>
-        /// Takes an ETS parameter of the item (normalised name) and follows its changes
+        /// Takes an ETS parameter of the item (normalised name) and follows its changes; an active
+        /// parameter that is new (or the same object) is applied.
         /// </summary>
         /// <returns>the parameter stored under that name</returns>
         public ParameterInstanceRef AddParameter(string theName, ParameterInstanceRef theParameter, DeviceWrapper theDevice)
         {
             if (theParameter == null || string.IsNullOrEmpty(theName))
                 return null;
-            if (mParameters.TryGetValue(theName, out ParameterInstanceRef old))
-            {
-                if (old == theParameter)
-                    return old;
-                old.ValueChanged -= EtsParameter_ValueChanged;
-            }
-            mParameters[theName] = theParameter;
-            theParameter.ValueChanged += EtsParameter_ValueChanged;
-            if (theParameter.IsActive && theParameter.Value != null)
+            ParameterInstanceRef localParam = mParameters.Add(theName, theParameter);
+            if (localParam == theParameter && theParameter.IsActive && theParameter.Value != null)
                 ApplyParameter(theName, theParameter.Value);
-            return theParameter;
+            return localParam;
         }
 
         public override void Dispose()
         {
-            foreach (ParameterInstanceRef p in mParameters.Values)
-                p.ValueChanged -= EtsParameter_ValueChanged;
             mParameters.Clear();
             base.Dispose();
         }
@@ -122,25 +113,18 @@ namespace Dalie64.DcaApp
         /// </summary>
         protected void ApplyParameters()
         {
-            foreach (KeyValuePair<string, ParameterInstanceRef> p in mParameters)
+            foreach (string name in mParameters.Names)
             {
-                if (p.Value.IsActive && p.Value.Value != null)
-                    ApplyParameter(p.Key, p.Value.Value);
+                ParameterInstanceRef localParam = mParameters[name];
+                if (localParam.IsActive && localParam.Value != null)
+                    ApplyParameter(name, localParam.Value);
             }
         }
 
         /// <summary>
         /// Gets whether the item is planned through the named ETS parameter
         /// </summary>
-        protected bool HasParameter(string theName) => mParameters.ContainsKey(theName);
-
-        /// <summary>
-        /// Reads an int attribute; the default when it is missing or not a number
-        /// </summary>
-        protected static int IntAttribute(XmlElement theElement, string theName, int theDefault)
-        {
-            return int.TryParse(theElement.GetAttribute(theName), out int value) ? value : theDefault;
-        }
+        protected bool HasParameter(string theName) => mParameters[theName] != null;
 
         private bool EtsParameter_ValueChanged(object sender, ValueChangedEventArgs e)
         {

@@ -165,9 +165,9 @@ namespace Dalie64.DcaApp
         /// </summary>
         public void InitWithXml(DeviceWrapper theDevice, XmlElement theElement)
         {
-            mStartIndex = EtsInputController.ReadIntAttribute(theElement, "start", INPUT_UNASSIGNED);
-            mNumberOfInstances = EtsInputController.ReadIntAttribute(theElement, "count", 0);
-            mLongAddress = EtsInputController.ReadIntAttribute(theElement, "longadr", LONGADR_UNASSIGNED);
+            mStartIndex = Utils.ReadIntAttribute(theElement, "start", INPUT_UNASSIGNED);
+            mNumberOfInstances = Utils.ReadIntAttribute(theElement, "count", 0);
+            mLongAddress = Utils.ReadIntAttribute(theElement, "longadr", LONGADR_UNASSIGNED);
             GTIN = ulong.TryParse(theElement.GetAttribute("gtin"), out ulong gtin) ? gtin : 0;
 
             int j = 0;
@@ -178,11 +178,11 @@ namespace Dalie64.DcaApp
                 XmlElement child = (XmlElement)node;
                 DevInputInstance instance = theDevice.DevInstance(mStartIndex + j);
                 instance.SetProperties((byte)mIndex,
-                                       (byte)EtsInputController.ReadIntAttribute(child, "number", 0xFF),
-                                       (byte)EtsInputController.ReadIntAttribute(child, "type", 0xFF),
-                                       (byte)EtsInputController.ReadIntAttribute(child, "filter", 0xFF));
-                instance.UpdateInstanceStates((byte)EtsInputController.ReadIntAttribute(child, "state", 0),
-                                              (ushort)EtsInputController.ReadIntAttribute(child, "value", 0));
+                                       (byte)Utils.ReadIntAttribute(child, "number", 0xFF),
+                                       (byte)Utils.ReadIntAttribute(child, "type", 0xFF),
+                                       (byte)Utils.ReadIntAttribute(child, "filter", 0xFF));
+                instance.UpdateInstanceStates((byte)Utils.ReadIntAttribute(child, "state", 0),
+                                              (ushort)Utils.ReadIntAttribute(child, "value", 0));
                 j++;
             }
             NotifyPropertyChanged("NumberOfInstances");

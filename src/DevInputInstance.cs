@@ -104,10 +104,9 @@ namespace Dalie64.DcaApp
         public void Init()
         {
             SetProperties(INST_LAST, 0xFF, 0xFF, 0xFF);
-            mLinkedItem = null;
-            mOriginTarget = null;
+            SetLink(null);
+            SetOrigin(null);
             UpdateInstanceStates(0, 0);
-            NotifyPropertyChanged("LinkedItem");
         }
 
         /// <summary>
@@ -118,7 +117,7 @@ namespace Dalie64.DcaApp
                                    IEtsInput theLinked)
         {
             SetProperties(theInput, theInstanceNumber, theInstanceType, theEventFilter);
-            mOriginTarget = theLinked;
+            SetOrigin(theLinked);
             SetLink(theLinked);
             if (theLinked is EtsInstance instance && !EtsInstance.IsValidRef(instance.OriginIndex))
                 instance.SetOrigin(mIndex);

@@ -136,9 +136,9 @@ namespace Dalie64.DcaApp
         }
 
         /// <summary>
-        /// Reads the version property (25) of the device object (0): major and minor byte
+        /// Reads the version property (25): major and minor byte
         /// </summary>
-        public byte[] ReadVersion() => mBus.ReadProperty(0, 25, 1, 1);
+        public byte[] ReadVersion() => mBus.ReadProperty(mObjectIndex, 25, 1, 1);
 
         public void Dispose()
         {

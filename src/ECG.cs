@@ -238,7 +238,7 @@ namespace Dalie64.DcaApp
             ReadPlan(theDevice, theElement);
             if (Enum.TryParse(theElement.GetAttribute(XML_ATTR_STATE), out CommissioningFlag flag))
                 StateFlag = flag;
-            int device = IntAttribute(theElement, XML_ATTR_DEVICE, DevECG.UNASSIGNED_ADDR);
+            int device = Utils.ReadIntAttribute(theElement, XML_ATTR_DEVICE, DevECG.UNASSIGNED_ADDR);
             if (device >= 0 && DevECG.IsValid((byte)device))
             {
                 mDeviceEcg = theDevice.DevECGs[device];
@@ -248,7 +248,7 @@ namespace Dalie64.DcaApp
             {
                 mDeviceEcg = null;
             }
-            ShortAddress = IntAttribute(theElement, XML_ATTR_SHORTADDRESS, NO_ADDRESS);
+            ShortAddress = Utils.ReadIntAttribute(theElement, XML_ATTR_SHORTADDRESS, NO_ADDRESS);
             NotifyPropertyChanged(nameof(DeviceEcg));
             NotifyPropertyChanged(nameof(IsAssigned));
         }
@@ -265,27 +265,25 @@ namespace Dalie64.DcaApp
         public void InitWithOldXml(DeviceWrapper theDevice, XmlElement theElement)
         {
             ReadPlan(theDevice, theElement);
-            int address = IntAttribute(theElement, XML_ATTR_SHORTADDRESS, NO_ADDRESS);
+            int address = Utils.ReadIntAttribute(theElement, XML_ATTR_SHORTADDRESS, NO_ADDRESS);
             if (address >= 0 && DevECG.IsValid((byte)address))
             {
                 DevECG device = theDevice.DevECGs[address];
-                device.Type = IntAttribute(theElement, "devtype", device.Type);
-                device.SubType = (byte)IntAttribute(theElement, "devsubtype", device.SubType);
-                device.GroupIndex = IntAttribute(theElement, "devgroup", GroupIndex);
-                device.EtsIndex = IntAttribute(theElement, "devets", Index);
+                device.Type = Utils.ReadIntAttribute(theElement, "devtype", device.Type);
+                device.SubType = (byte)Utils.ReadIntAttribute(theElement, "devsubtype", device.SubType);
+                device.GroupIndex = Utils.ReadIntAttribute(theElement, "devgroup", GroupIndex);
+                device.EtsIndex = Utils.ReadIntAttribute(theElement, "devets", Index);
                 device.IsAssigned = true;
                 mDeviceEcg = device;
                 ShortAddress = address;
                 StateFlag = CommissioningFlag.Assigned;
+                NotifyPropertyChanged(nameof(DeviceEcg));
+                NotifyPropertyChanged(nameof(IsAssigned));
             }
             else
             {
-                mDeviceEcg = null;
-                ShortAddress = NO_ADDRESS;
-                StateFlag = mType >= 0 ? CommissioningFlag.NotAssigned : CommissioningFlag.NotPresent;
+                InitSync();
             }
-            NotifyPropertyChanged(nameof(DeviceEcg));
-            NotifyPropertyChanged(nameof(IsAssigned));
         }
 
         // name, and the plan where no ETS parameter gives it
@@ -294,11 +292,11 @@ namespace Dalie64.DcaApp
             if (theElement.HasAttribute(XML_ATTR_DESCRIPTION))
                 Description = theElement.GetAttribute(XML_ATTR_DESCRIPTION);
             if (!HasParameter(ETSParameters.NORM_PARAM_ECG_TYPE))
-                SetType(IntAttribute(theElement, XML_ATTR_TYPE, mType));
+                SetType(Utils.ReadIntAttribute(theElement, XML_ATTR_TYPE, mType));
             if (!HasParameter(ETSParameters.NORM_PARAM_ECG_GROUP))
-                SetGroupIndex(theDevice, IntAttribute(theElement, XML_ATTR_GROUP, GroupIndex));
+                SetGroupIndex(theDevice, Utils.ReadIntAttribute(theElement, XML_ATTR_GROUP, GroupIndex));
             if (!HasParameter(ETSParameters.NORM_PARAM_COLOR))
-                SetColorSetting((ColorSettings)IntAttribute(theElement, XML_ATTR_COLOR, (int)mColorSetting));
+                SetColorSetting((ColorSettings)Utils.ReadIntAttribute(theElement, XML_ATTR_COLOR, (int)mColorSetting));
         }
         #endregion
 

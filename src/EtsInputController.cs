@@ -137,9 +137,9 @@ namespace Dalie64.DcaApp
         }
 
         /// <summary>
-        /// Controller type (ETS_INPUT_*); a controller of no other kind is a generic input
+        /// Controller type (ETS_INPUT_*)
         /// </summary>
-        public virtual int Type { get { return ETS_INPUT_GI; } }
+        public abstract int Type { get; }
 
         /// <summary>
         /// The instance count as written to the device: for push buttons the low nibble holds the
@@ -316,14 +316,6 @@ namespace Dalie64.DcaApp
                     break;
                 mItems[iCount++].InitWithXml(theDevice, (XmlElement)node);
             }
-        }
-
-        /// <summary>
-        /// Integer attribute of an element, or the default if missing or not a number
-        /// </summary>
-        internal static int ReadIntAttribute(XmlElement theElement, string theName, int theDefault)
-        {
-            return int.TryParse(theElement.GetAttribute(theName), out int value) ? value : theDefault;
         }
 
         /// <summary>

@@ -190,8 +190,8 @@ namespace Dalie64.DcaApp
                 CommissionFlag = flag;
             if (Enum.TryParse(theElement.GetAttribute("kind"), out DevInputInstance.InstanceEnumType kind))
                 Kind = kind;
-            mRefIndex = EtsInputController.ReadIntAttribute(theElement, "ref", ETS_ADDR_UNASSIGNED);
-            mOriginIndex = EtsInputController.ReadIntAttribute(theElement, "origin", ETS_ADDR_UNASSIGNED);
+            mRefIndex = Utils.ReadIntAttribute(theElement, "ref", ETS_ADDR_UNASSIGNED);
+            mOriginIndex = Utils.ReadIntAttribute(theElement, "origin", ETS_ADDR_UNASSIGNED);
 
             if (theDevice != null)
             {

@@ -20,6 +20,8 @@ namespace Dalie64.DcaApp
         {
         }
 
+        public override int Type { get { return ETS_INPUT_GI; } }
+
         /// <summary>
         /// Number of instances; the slot list follows it at its end
         /// </summary>

@@ -334,9 +334,9 @@ namespace Dalie64.DcaApp
             if (theElement.HasAttribute(XML_ATTR_DESCRIPTION))
                 Description = theElement.GetAttribute(XML_ATTR_DESCRIPTION);
             if (!HasParameter(ETSParameters.NORM_PARAM_COLOR))
-                EtsColorSetting = (ColorSettings)IntAttribute(theElement, XML_ATTR_COLOR, (int)mEtsColorSetting);
+                EtsColorSetting = (ColorSettings)Utils.ReadIntAttribute(theElement, XML_ATTR_COLOR, (int)mEtsColorSetting);
             if (!HasParameter(ETSParameters.NORM_PARAM_GROUP_COUPLE))
-                CoupleIndex = IntAttribute(theElement, XML_ATTR_COUPLE, mCoupleIndex);
+                CoupleIndex = Utils.ReadIntAttribute(theElement, XML_ATTR_COUPLE, mCoupleIndex);
         }
 
         public override void Dispose()

@@ -210,12 +210,12 @@ namespace Dalie64.DcaApp
         {
             InitProperties();
             base.InitWithXml(theDevice, theElement);
-            MinLightValue = (byte)ReadIntAttribute(theElement, "minlight", MinLightValue);
-            MaxLightValue = (byte)ReadIntAttribute(theElement, "maxlight", MaxLightValue);
-            MinMeasuredValue = (ushort)ReadIntAttribute(theElement, "minmeasured", MinMeasuredValue);
-            MaxMeasuredValue = (ushort)ReadIntAttribute(theElement, "maxmeasured", MaxMeasuredValue);
-            MinBrightnessValue = (ushort)ReadIntAttribute(theElement, "minbrightness", MinBrightnessValue);
-            MaxBrightnessValue = (ushort)ReadIntAttribute(theElement, "maxbrightness", MaxBrightnessValue);
+            MinLightValue = (byte)Utils.ReadIntAttribute(theElement, "minlight", MinLightValue);
+            MaxLightValue = (byte)Utils.ReadIntAttribute(theElement, "maxlight", MaxLightValue);
+            MinMeasuredValue = (ushort)Utils.ReadIntAttribute(theElement, "minmeasured", MinMeasuredValue);
+            MaxMeasuredValue = (ushort)Utils.ReadIntAttribute(theElement, "maxmeasured", MaxMeasuredValue);
+            MinBrightnessValue = (ushort)Utils.ReadIntAttribute(theElement, "minbrightness", MinBrightnessValue);
+            MaxBrightnessValue = (ushort)Utils.ReadIntAttribute(theElement, "maxbrightness", MaxBrightnessValue);
             ItemsFromXml(theDevice, theElement);
         }
 
@@ -247,26 +247,30 @@ namespace Dalie64.DcaApp
                 return;
 
             List<IEtsInput> newItems = new List<IEtsInput>();
-            for (int iCount = 0; iCount < mItems.Count; iCount++)
-            {
-                bool isPresence = iCount < mPresenceItems;
-                int number = isPresence ? iCount : iCount - mPresenceItems;
-                if (number >= (isPresence ? newPresence : newBrightness))
-                    (mItems[iCount] as EtsInstance)?.LinkedItem?.Unlink();
-            }
-            for (int iCount = 0; iCount < newPresence; iCount++)
-                newItems.Add(iCount < mPresenceItems ? mItems[iCount] : null);
-            for (int iCount = 0; iCount < newBrightness; iCount++)
-                newItems.Add(mPresenceItems + iCount < mItems.Count ? mItems[mPresenceItems + iCount] : null);
+            KeepItems(newItems, 0, mPresenceItems, newPresence);
+            KeepItems(newItems, mPresenceItems, mItems.Count - mPresenceItems, newBrightness);
 
             mItems.Clear();
             foreach (IEtsInput item in newItems)
-                mItems.Add(item ?? new EtsInstance(this, mItems.Count, DevInputInstance.InstanceEnumType.Normal));
+                mItems.Add(item);
             mPresenceItems = newPresence;
 
             foreach (IEtsInput item in mItems)
                 ((EtsInstance)item).NotifyPositionChanged();
             NotifyPropertyChanged("NumberOfInstances");
+        }
+
+        /// <summary>
+        /// Appends the first slots of one kind (theOldCount slots from theStart) to the new list,
+        /// new slots where there are too few; the slots left over release their device link.
+        /// </summary>
+        private void KeepItems(List<IEtsInput> theNewItems, int theStart, int theOldCount, int theNewCount)
+        {
+            for (int iCount = theNewCount; iCount < theOldCount; iCount++)
+                (mItems[theStart + iCount] as EtsInstance)?.LinkedItem?.Unlink();
+            for (int iCount = 0; iCount < theNewCount; iCount++)
+                theNewItems.Add(iCount < theOldCount ? mItems[theStart + iCount]
+                                                     : new EtsInstance(this, theNewItems.Count, DevInputInstance.InstanceEnumType.Normal));
         }
 
         private void ResetValues()

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Xml;
 using Knx.Ets.Sdk.Project;
 using WpfColorPicker.Base;
 
@@ -100,6 +101,14 @@ namespace Dalie64.DcaApp
         {
             string[] parts = p.Name.Split('_', 3);
             return parts.Length == 3 ? parts[2] : p.Name;
+        }
+
+        /// <summary>
+        /// Integer attribute of an element, or the default if missing or not a number
+        /// </summary>
+        internal static int ReadIntAttribute(XmlElement theElement, string theName, int theDefault)
+        {
+            return int.TryParse(theElement.GetAttribute(theName), out int value) ? value : theDefault;
         }
 
         // colour helpers begin

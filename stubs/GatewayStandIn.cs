@@ -10,7 +10,10 @@ namespace Stubs.Device
 {
     public class GatewayStandIn : IPropertyAccess
     {
-        // Property ids and element layout of the gateway's application object
+        // The one interface object of the gateway; its property 25 is the version
+        public const int OBJECT_INDEX = 0;
+        public const int PID_VERSION = 25;
+        // Property ids and element layout of the gateway's tables
         public const int PID_COMMAND = 51;
         public const int PID_EXT_COMMAND = 52;
         public const int PID_ECG_PROP = 53;
@@ -25,7 +28,7 @@ namespace Stubs.Device
             public List<byte[]> Elements = new List<byte[]>();
         }
 
-        private readonly Dictionary<(int, int), Property> mProperties = new Dictionary<(int, int), Property>();
+        private readonly Dictionary<int, Property> mProperties = new Dictionary<int, Property>();
 
         // Element size, element count and fill byte of the tables the device has from the start
         private static readonly (int Pid, int Size, int Count, byte Fill)[] TABLES = {
@@ -37,11 +40,10 @@ namespace Stubs.Device
         };
 
         /// <summary>
-        /// A gateway of the given object index that found the given number of ECGs (type 6) on its DALI line
+        /// A gateway that found the given number of ECGs (type 6) on its DALI line
         /// </summary>
-        public GatewayStandIn(int theEcgsFound, int theObjectIndex = 0)
+        public GatewayStandIn(int theEcgsFound)
         {
-            ObjectIndex = theObjectIndex;
             foreach (var t in TABLES)
             {
                 Property p = Get(t.Pid, true);
@@ -67,10 +69,8 @@ namespace Stubs.Device
             }
         }
 
-        public int ObjectIndex { get; }
-
         /// <summary>
-        /// Firmware version, read as property 25 (version) of object 0: major and minor byte
+        /// Firmware version, read as the version property: major and minor byte
         /// </summary>
         public byte[] Version { get; set; } = new byte[] { 3, 0 };
 
@@ -94,9 +94,9 @@ namespace Stubs.Device
 
         public byte[] ReadProperty(int theObjectIndex, int thePropertyId, int theStart, int theCount)
         {
-            if (theObjectIndex == 0 && thePropertyId == 25)
+            if (theObjectIndex == OBJECT_INDEX && thePropertyId == PID_VERSION)
                 return (byte[])Version.Clone();
-            Property p = theObjectIndex == ObjectIndex ? Get(thePropertyId, false) : null;
+            Property p = theObjectIndex == OBJECT_INDEX ? Get(thePropertyId, false) : null;
             if (p == null)
                 return null;
             if (theStart == 0)
@@ -112,7 +112,7 @@ namespace Stubs.Device
 
         public bool WriteProperty(int theObjectIndex, int thePropertyId, int theStart, int theCount, byte[] theData)
         {
-            if (theObjectIndex != ObjectIndex || theData == null || theCount <= 0)
+            if (theObjectIndex != OBJECT_INDEX || theData == null || theCount <= 0)
                 return false;
             Property p = Get(thePropertyId, true);
             if (theStart == 0)
@@ -163,10 +163,10 @@ namespace Stubs.Device
 
         private Property Get(int thePropertyId, bool create)
         {
-            if (!mProperties.TryGetValue((ObjectIndex, thePropertyId), out Property p) && create)
+            if (!mProperties.TryGetValue(thePropertyId, out Property p) && create)
             {
                 p = new Property { Size = 1 };
-                mProperties[(ObjectIndex, thePropertyId)] = p;
+                mProperties[thePropertyId] = p;
             }
             return p;
         }

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.Globalization;
 using System.Xml;
 using Localization;
@@ -9,7 +8,7 @@ namespace Dalie64.DcaApp.Effects
     /// <summary>
     /// A light effect of the device: its mode and its steps. Effect 0 is the boot-up effect.
     /// </summary>
-    public class Effect : CommonViewModel
+    public class Effect : EditableItem
     {
         /// <summary>
         /// XML element name of an effect
@@ -22,25 +21,16 @@ namespace Dalie64.DcaApp.Effects
 
         private readonly ObservableCollection<EffectStep> mSteps = new ObservableCollection<EffectStep>();
         private byte mMode;
-        private bool mIsActive;
-        private bool mIsDirty;
-        private bool mLoading;
 
         /// <summary>
         /// Constructor
         /// </summary>
         /// <param name="device">Owner device</param>
         /// <param name="index">Index in the effect list</param>
-        public Effect(DeviceWrapper device, int index)
+        public Effect(DeviceWrapper device, int index) : base(index)
         {
-            Index = index;
-            mSteps.CollectionChanged += Steps_CollectionChanged;
+            mSteps.CollectionChanged += Content_CollectionChanged;
         }
-
-        /// <summary>
-        /// Index in the effect list
-        /// </summary>
-        public int Index { get; }
 
         /// <summary>
         /// Name shown to the user
@@ -76,45 +66,11 @@ namespace Dalie64.DcaApp.Effects
         }
 
         /// <summary>
-        /// Gets or sets if this is the effect being edited
-        /// </summary>
-        public bool IsActive
-        {
-            get { return mIsActive; }
-            set
-            {
-                if (value != mIsActive)
-                {
-                    mIsActive = value;
-                    NotifyPropertyChanged(nameof(IsActive));
-                }
-            }
-        }
-
-        /// <summary>
-        /// Gets or sets if the effect was changed since it was last read from or written to the device
-        /// </summary>
-        public bool IsDirty
-        {
-            get { return mIsDirty; }
-            set
-            {
-                if (value != mIsDirty)
-                {
-                    mIsDirty = value;
-                    NotifyPropertyChanged(nameof(IsDirty));
-                }
-            }
-        }
-
-        /// <summary>
         /// Writes the effect: index, dirty flag, mode and steps
         /// </summary>
         public XmlNode ToExtendedXml(DeviceWrapper device, XmlDocument doc, bool isDirty)
         {
-            XmlElement element = doc.CreateElement(XML_NODE_EFFECT);
-            element.SetAttribute(ControllerItem.XML_ATTR_INDEX, Index.ToString(CultureInfo.InvariantCulture));
-            element.SetAttribute("dirty", isDirty.ToString());
+            XmlElement element = CreateXmlElement(doc, XML_NODE_EFFECT, isDirty);
             element.SetAttribute("mode", mMode.ToString(CultureInfo.InvariantCulture));
             foreach (EffectStep step in mSteps)
                 element.AppendChild(step.ToXml(doc, XML_NODE_STEP));
@@ -126,8 +82,7 @@ namespace Dalie64.DcaApp.Effects
         /// </summary>
         public void InitWithXml(DeviceWrapper device, XmlElement element)
         {
-            mLoading = true;
-            try
+            LoadXml(element, () =>
             {
                 Mode = byte.Parse(element.GetAttribute("mode"), CultureInfo.InvariantCulture);
                 mSteps.Clear();
@@ -137,12 +92,7 @@ namespace Dalie64.DcaApp.Effects
                     if (step.InitWithXml(device, node))
                         mSteps.Add(step);
                 }
-            }
-            finally
-            {
-                mLoading = false;
-            }
-            IsDirty = bool.Parse(element.GetAttribute("dirty"));
+            });
         }
 
         /// <summary>
@@ -165,22 +115,8 @@ namespace Dalie64.DcaApp.Effects
 
         public override void Dispose()
         {
-            mSteps.CollectionChanged -= Steps_CollectionChanged;
+            mSteps.CollectionChanged -= Content_CollectionChanged;
             base.Dispose();
-        }
-
-        private void Steps_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            MarkDirty();
-        }
-
-        /// <summary>
-        /// A change of the content makes the effect dirty, except while it is loaded from XML
-        /// </summary>
-        private void MarkDirty()
-        {
-            if (!mLoading)
-                IsDirty = true;
         }
     }
 }

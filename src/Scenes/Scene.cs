@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.Globalization;
 using System.Xml;
 using Dalie64.DcaApp.Templates;
@@ -11,7 +10,7 @@ namespace Dalie64.DcaApp.Scenes
     /// A light scene of the device: its KNX scene number, colour fade time, name and entries.
     /// Scene 0 is the boot-up scene.
     /// </summary>
-    public class Scene : CommonViewModel
+    public class Scene : EditableItem
     {
         /// <summary>
         /// XML element name of a scene
@@ -26,26 +25,17 @@ namespace Dalie64.DcaApp.Scenes
         private int mKnxSceneNumber;
         private ColourFadeIn mColorFadeTime;
         private string mDescription;
-        private bool mIsActive;
-        private bool mIsDirty;
-        private bool mLoading;
 
         /// <summary>
         /// Constructor
         /// </summary>
         /// <param name="device">Owner device</param>
         /// <param name="index">Index in the scene list</param>
-        public Scene(DeviceWrapper device, int index)
+        public Scene(DeviceWrapper device, int index) : base(index)
         {
-            Index = index;
             mKnxSceneNumber = index + 1;
-            mItems.CollectionChanged += Items_CollectionChanged;
+            mItems.CollectionChanged += Content_CollectionChanged;
         }
-
-        /// <summary>
-        /// Index in the scene list
-        /// </summary>
-        public int Index { get; }
 
         /// <summary>
         /// Name shown to the user: the description, or "Scene n"
@@ -120,38 +110,6 @@ namespace Dalie64.DcaApp.Scenes
         }
 
         /// <summary>
-        /// Gets or sets if this is the scene being edited
-        /// </summary>
-        public bool IsActive
-        {
-            get { return mIsActive; }
-            set
-            {
-                if (value != mIsActive)
-                {
-                    mIsActive = value;
-                    NotifyPropertyChanged(nameof(IsActive));
-                }
-            }
-        }
-
-        /// <summary>
-        /// Gets or sets if the scene was changed since it was last read from or written to the device
-        /// </summary>
-        public bool IsDirty
-        {
-            get { return mIsDirty; }
-            set
-            {
-                if (value != mIsDirty)
-                {
-                    mIsDirty = value;
-                    NotifyPropertyChanged(nameof(IsDirty));
-                }
-            }
-        }
-
-        /// <summary>
         /// The Scene_DimmTime entry: one byte, the colour fade time
         /// </summary>
         public byte[] ToPropertyBytes()
@@ -164,9 +122,7 @@ namespace Dalie64.DcaApp.Scenes
         /// </summary>
         public XmlNode ToExtendedXml(DeviceWrapper device, XmlDocument doc, bool isDirty)
         {
-            XmlElement element = doc.CreateElement(XML_NODE_SCENE);
-            element.SetAttribute(ControllerItem.XML_ATTR_INDEX, Index.ToString(CultureInfo.InvariantCulture));
-            element.SetAttribute("dirty", isDirty.ToString());
+            XmlElement element = CreateXmlElement(doc, XML_NODE_SCENE, isDirty);
             element.SetAttribute("knx", mKnxSceneNumber.ToString(CultureInfo.InvariantCulture));
             element.SetAttribute("fade", ((byte)mColorFadeTime).ToString(CultureInfo.InvariantCulture));
             if (mDescription != null)
@@ -181,8 +137,7 @@ namespace Dalie64.DcaApp.Scenes
         /// </summary>
         public void InitWithXml(DeviceWrapper device, XmlElement element)
         {
-            mLoading = true;
-            try
+            LoadXml(element, () =>
             {
                 KnxSceneNumber = int.Parse(element.GetAttribute("knx"), CultureInfo.InvariantCulture);
                 ColorFadeTime = (ColourFadeIn)byte.Parse(element.GetAttribute("fade"), CultureInfo.InvariantCulture);
@@ -194,12 +149,7 @@ namespace Dalie64.DcaApp.Scenes
                     if (item.InitWithXml(device, node))
                         mItems.Add(item);
                 }
-            }
-            finally
-            {
-                mLoading = false;
-            }
-            IsDirty = bool.Parse(element.GetAttribute("dirty"));
+            });
         }
 
         /// <summary>
@@ -225,22 +175,8 @@ namespace Dalie64.DcaApp.Scenes
 
         public override void Dispose()
         {
-            mItems.CollectionChanged -= Items_CollectionChanged;
+            mItems.CollectionChanged -= Content_CollectionChanged;
             base.Dispose();
-        }
-
-        private void Items_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            MarkDirty();
-        }
-
-        /// <summary>
-        /// A change of the content makes the scene dirty, except while it is loaded from XML
-        /// </summary>
-        private void MarkDirty()
-        {
-            if (!mLoading)
-                IsDirty = true;
         }
     }
 }

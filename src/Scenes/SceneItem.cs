@@ -151,7 +151,7 @@ namespace Dalie64.DcaApp.Scenes
         /// <summary>
         /// The group or ECG of the device by kind ("group" or "ecg", any case) and index, or null
         /// </summary>
-        internal static ControllerItem FindItem(DeviceWrapper device, string kind, int index)
+        private static ControllerItem FindItem(DeviceWrapper device, string kind, int index)
         {
             if (string.Equals(kind, XML_KIND_GROUP, StringComparison.OrdinalIgnoreCase))
                 return index >= 0 && index < device.Groups.Length ? device.Groups[index] : null;

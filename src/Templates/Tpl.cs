@@ -11,7 +11,7 @@ namespace Dalie64.DcaApp.Templates
     /// A live template: timed commands that the device carries out on its member groups and ECGs.
     /// Template 0 is the boot-up template.
     /// </summary>
-    public class Tpl : CommonViewModel
+    public class Tpl : EditableItem
     {
         /// <summary>
         /// XML element name of a template
@@ -24,10 +24,6 @@ namespace Dalie64.DcaApp.Templates
         private ParameterInstanceRef mEtsParamMode;
         private TplMode mMode = TplMode.Enabled;
         private bool mIsOverwritable;
-        private bool mIsActive;
-        private bool mIsDirty;
-        // set while content is taken over that is no change of the template (XML, ETS parameter)
-        private bool mLoading;
         // Number of commands already counted in the device's TplCmdCount
         private int mCountedCommands;
 
@@ -36,18 +32,12 @@ namespace Dalie64.DcaApp.Templates
         /// </summary>
         /// <param name="device">Owner device</param>
         /// <param name="index">Index in the template list</param>
-        public Tpl(DeviceWrapper device, int index)
+        public Tpl(DeviceWrapper device, int index) : base(index)
         {
             mDevice = device;
-            Index = index;
             mCommands.CollectionChanged += Commands_CollectionChanged;
-            mMembers.CollectionChanged += Members_CollectionChanged;
+            mMembers.CollectionChanged += Content_CollectionChanged;
         }
-
-        /// <summary>
-        /// Index in the template list
-        /// </summary>
-        public int Index { get; }
 
         /// <summary>
         /// The ETS parameter holding the template mode. The mode follows its value: it is taken
@@ -65,9 +55,7 @@ namespace Dalie64.DcaApp.Templates
                 if (mEtsParamMode != null)
                 {
                     mEtsParamMode.ValueChanged += EtsParamMode_ValueChanged;
-                    mLoading = true;
-                    Mode = ToMode(mEtsParamMode.Value);
-                    mLoading = false;
+                    Load(() => Mode = ToMode(mEtsParamMode.Value));
                 }
             }
         }
@@ -123,38 +111,6 @@ namespace Dalie64.DcaApp.Templates
         }
 
         /// <summary>
-        /// Gets or sets if this is the template being edited
-        /// </summary>
-        public bool IsActive
-        {
-            get { return mIsActive; }
-            set
-            {
-                if (value != mIsActive)
-                {
-                    mIsActive = value;
-                    NotifyPropertyChanged(nameof(IsActive));
-                }
-            }
-        }
-
-        /// <summary>
-        /// Gets or sets if the template was changed since it was last read from or written to the device
-        /// </summary>
-        public bool IsDirty
-        {
-            get { return mIsDirty; }
-            set
-            {
-                if (value != mIsDirty)
-                {
-                    mIsDirty = value;
-                    NotifyPropertyChanged(nameof(IsDirty));
-                }
-            }
-        }
-
-        /// <summary>
         /// Takes the members from this template's slot of the ColourC_Assign table (see GetMemberBytes)
         /// </summary>
         public void SetMembers(byte[] assignTable, int templateIndex)
@@ -194,9 +150,7 @@ namespace Dalie64.DcaApp.Templates
         /// </summary>
         public XmlNode ToExtendedXml(DeviceWrapper device, XmlDocument doc, bool isDirty)
         {
-            XmlElement element = doc.CreateElement(XML_NODE_TEMPLATE);
-            element.SetAttribute(ControllerItem.XML_ATTR_INDEX, Index.ToString(CultureInfo.InvariantCulture));
-            element.SetAttribute("dirty", isDirty.ToString());
+            XmlElement element = CreateXmlElement(doc, XML_NODE_TEMPLATE, isDirty);
             element.SetAttribute("mode", ((byte)mMode).ToString(CultureInfo.InvariantCulture));
             element.SetAttribute("overwritable", mIsOverwritable.ToString());
             element.SetAttribute("members", Convert.ToHexString(GetMemberBytes()));
@@ -210,8 +164,7 @@ namespace Dalie64.DcaApp.Templates
         /// </summary>
         public void InitWithXml(DeviceWrapper device, XmlElement element)
         {
-            mLoading = true;
-            try
+            LoadXml(element, () =>
             {
                 if (mEtsParamMode == null)
                     Mode = (TplMode)byte.Parse(element.GetAttribute("mode"), CultureInfo.InvariantCulture);
@@ -220,12 +173,7 @@ namespace Dalie64.DcaApp.Templates
                 mCommands.Clear();
                 foreach (XmlElement node in element.SelectNodes(TplCmd.XML_NODE_COMMAND))
                     mCommands.Add(TplCmd.FromXml(this, node));
-            }
-            finally
-            {
-                mLoading = false;
-            }
-            IsDirty = bool.Parse(element.GetAttribute("dirty"));
+            });
         }
 
         public override void Dispose()
@@ -233,7 +181,7 @@ namespace Dalie64.DcaApp.Templates
             if (mEtsParamMode != null)
                 mEtsParamMode.ValueChanged -= EtsParamMode_ValueChanged;
             mCommands.CollectionChanged -= Commands_CollectionChanged;
-            mMembers.CollectionChanged -= Members_CollectionChanged;
+            mMembers.CollectionChanged -= Content_CollectionChanged;
             // the commands of a disposed template no longer count
             mDevice.UpdateTplCmdCount(-mCountedCommands);
             mCountedCommands = 0;
@@ -260,20 +208,6 @@ namespace Dalie64.DcaApp.Templates
             mDevice.UpdateTplCmdCount(mCommands.Count - mCountedCommands);
             mCountedCommands = mCommands.Count;
             MarkDirty();
-        }
-
-        private void Members_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            MarkDirty();
-        }
-
-        /// <summary>
-        /// A change of the content makes the template dirty, except while it is loaded from XML
-        /// </summary>
-        private void MarkDirty()
-        {
-            if (!mLoading)
-                IsDirty = true;
         }
     }
 }

@@ -16,11 +16,6 @@ namespace Dalie64.DcaApp.Tests
     public class EcgTests
     {
         // the stand-in's table of a property
-        private static byte[] Element(TestHost host, PropertyType type, int index) => host.Gateway.Element((int)type, index);
-
-        private static void SetRecord(TestHost host, PropertyType type, int index, params byte[] bytes) =>
-            Array.Copy(bytes, Element(host, type, index), bytes.Length);
-
         private static void Sync(TestHost host, bool keepExisting = false, bool isDeviceMaster = false)
         {
             using (DeviceConnection c = host.Connect())
@@ -105,9 +100,9 @@ namespace Dalie64.DcaApp.Tests
                 dw.Commissioning(c, host.Indicator);
 
             Assert.Empty(host.Indicator.Messages);
-            Assert.Equal(new byte[] { 6, 0, 0, 0 }, Element(host, PropertyType.PropertyTypeEVG_Prop, 1));
-            Assert.Equal(new byte[] { 6, 0, 16, 1 }, Element(host, PropertyType.PropertyTypeEVG_Prop, 3));
-            Assert.Equal(new byte[] { 6, 0, 0xFF, 0xFF }, Element(host, PropertyType.PropertyTypeEVG_Prop, 0));
+            Assert.Equal(new byte[] { 6, 0, 0, 0 }, host.Element(PropertyType.PropertyTypeEVG_Prop, 1));
+            Assert.Equal(new byte[] { 6, 0, 16, 1 }, host.Element(PropertyType.PropertyTypeEVG_Prop, 3));
+            Assert.Equal(new byte[] { 6, 0, 0xFF, 0xFF }, host.Element(PropertyType.PropertyTypeEVG_Prop, 0));
             Assert.Equal((Flag.Assigned, Flag.Assigned), (dw.ECGs[0].StateFlag, dw.ECGs[1].StateFlag));
             Assert.Equal(Flag.NotPresent, dw.ECGs[2].StateFlag);
         }
@@ -146,9 +141,9 @@ namespace Dalie64.DcaApp.Tests
                 dw.WriteEcgStaticData(c, host.Indicator);
                 dw.WriteEcgPropTable(c, host.Indicator);
             }
-            Assert.Equal(new byte[] { 0xAB, 0xCD, 0xEF, 7, 0x8C, 0x0A, 0x64, 0x19 }, Element(host, PropertyType.PropertyTypeEVG_Static, 1));
-            Assert.Equal(new byte[] { 6, 0, 16, 5 }, Element(host, PropertyType.PropertyTypeEVG_Prop, 1));
-            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFE, 0xFF }, Element(host, PropertyType.PropertyTypeEVG_Prop, 10));
+            Assert.Equal(new byte[] { 0xAB, 0xCD, 0xEF, 7, 0x8C, 0x0A, 0x64, 0x19 }, host.Element(PropertyType.PropertyTypeEVG_Static, 1));
+            Assert.Equal(new byte[] { 6, 0, 16, 5 }, host.Element(PropertyType.PropertyTypeEVG_Prop, 1));
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFE, 0xFF }, host.Element(PropertyType.PropertyTypeEVG_Prop, 10));
 
             Sync(host, isDeviceMaster: true);
             Assert.Same(dev, dw.ECGs[5].DeviceEcg);
@@ -165,7 +160,7 @@ namespace Dalie64.DcaApp.Tests
         public void SynchronizeTakesDeviceGroupsOnlyWhenAskedTo(bool keepExisting, bool isDeviceMaster, bool isLinked)
         {
             TestHost host = TestHost.Create(4, null, ("ECG_8_Type", 6));
-            SetRecord(host, PropertyType.PropertyTypeEVG_Prop, 0, 6, 0, 3, 7);
+            host.SetRecord(PropertyType.PropertyTypeEVG_Prop, 0, 6, 0, 3, 7);
             Sync(host, keepExisting, isDeviceMaster);
 
             DeviceWrapper dw = host.Device;
@@ -183,7 +178,7 @@ namespace Dalie64.DcaApp.Tests
             DeviceWrapper dw = host.Device;
             dw.AssignEcg(dw.ECGs[0], dw.DevECGs[0]);
             dw.ECGs[0].StateFlag = Flag.Assigned;
-            SetRecord(host, PropertyType.PropertyTypeEVG_Prop, 0, 6, 0, 16, 0);
+            host.SetRecord(PropertyType.PropertyTypeEVG_Prop, 0, 6, 0, 16, 0);
 
             Sync(host);
 
@@ -197,8 +192,8 @@ namespace Dalie64.DcaApp.Tests
         public void UploadTakesChannelsAndGroupsFromTheDevice()
         {
             TestHost host = TestHost.Create(4);
-            SetRecord(host, PropertyType.PropertyTypeEVG_Prop, 0, 6, 0, 2, 5);
-            SetRecord(host, PropertyType.PropertyTypeEVG_Prop, 1, 8, 2, 16, 3);
+            host.SetRecord(PropertyType.PropertyTypeEVG_Prop, 0, 6, 0, 2, 5);
+            host.SetRecord(PropertyType.PropertyTypeEVG_Prop, 1, 8, 2, 16, 3);
             DeviceWrapper dw = host.Device;
 
             using (DeviceConnection c = host.Connect())
@@ -216,10 +211,13 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(0x123400, dw.DevECGs[0].LongAddress);
         }
 
+        // the plan of the saved channel model
+        private static readonly (string, object)[] SAVED_PARAMS = { ("ECG_1_Type", 6), ("ECG_1_Group", 2), ("Group_2_ColorSetting", 2) };
+
         // a commissioned channel 1 (group 2) on device ECG 1, saved
-        private static (TestHost, XmlDocument) SavedAssigned()
+        private static XmlDocument SavedAssigned()
         {
-            TestHost host = Listed(("ECG_1_Type", 6), ("ECG_1_Group", 2), ("Group_2_ColorSetting", 2));
+            TestHost host = Listed(SAVED_PARAMS);
             DeviceWrapper dw = host.Device;
             dw.AssignEcg(dw.ECGs[0], dw.DevECGs[1]);
             dw.ECGs[0].StateFlag = Flag.Assigned;
@@ -227,16 +225,15 @@ namespace Dalie64.DcaApp.Tests
             dw.Groups[1].Description = "Hall";
             dw.DevECGs[1].GTIN = 0x112233445566;
             dw.DevECGs[1].MaxColorTemp = 6500;
-            return (host, dw.Serialize());
+            return dw.Serialize();
         }
 
-        private static TestHost Load(string blob) =>
-            TestHost.Create(4, blob, ("ECG_1_Type", 6), ("ECG_1_Group", 2), ("Group_2_ColorSetting", 2));
+        private static TestHost Load(string blob) => TestHost.Create(4, blob, SAVED_PARAMS);
 
         [Fact]
         public void SerializeAndInitializeRoundTripTheChannelModel()
         {
-            (_, XmlDocument doc) = SavedAssigned();
+            XmlDocument doc = SavedAssigned();
             DeviceWrapper dw = Load(doc.OuterXml).Device;
 
             ECG ecg = dw.ECGs[0];
@@ -255,7 +252,7 @@ namespace Dalie64.DcaApp.Tests
         [Fact]
         public void ChannelsWithoutEtsParametersTakeTheirPlanFromTheFile()
         {
-            (_, XmlDocument doc) = SavedAssigned();
+            XmlDocument doc = SavedAssigned();
             DeviceWrapper dw = TestHost.Create(4, doc.OuterXml).Device;
 
             Assert.Equal((6, 1), (dw.ECGs[0].Type, dw.ECGs[0].GroupIndex));
@@ -270,7 +267,7 @@ namespace Dalie64.DcaApp.Tests
         [InlineData("//ecgs/ECG[@index='1']", "state", "PlanAssign", 1, Flag.NotPresent)]
         public void InitializeNormalisesTheLoadedStateFlags(string element, string attribute, string value, int index, Flag expected)
         {
-            (_, XmlDocument doc) = SavedAssigned();
+            XmlDocument doc = SavedAssigned();
             ((XmlElement)doc.SelectSingleNode(element)).SetAttribute(attribute, value);
 
             TestHost host = TestHost.Create(4, doc.OuterXml, ("ECG_1_Type", 6), ("ECG_1_Group", 2));
@@ -328,11 +325,11 @@ namespace Dalie64.DcaApp.Tests
         public void UpdateStatusDataFillsDeviceEcgsAndGroups()
         {
             TestHost host = TestHost.Create(4);
-            SetRecord(host, PropertyType.PropertyTypeEVG_Status, 2, 0, 2, 0, 255);
-            SetRecord(host, PropertyType.PropertyTypeGroup_Status, 1, 0x80, 0, 0, 128);
-            SetRecord(host, PropertyType.PropertyTypeGroup_Dyn, 1, 0x10, 0x27, 0, 0, 5, 0);
-            SetRecord(host, PropertyType.PropertyTypeGroup_Dyn, 16 + 2, 1, 2, 0, 0, 3, 0);
-            SetRecord(host, PropertyType.PropertyTypeGroup_Failure, 1, 4, 1, 2, 1, 0, 51);
+            host.SetRecord(PropertyType.PropertyTypeEVG_Status, 2, 0, 2, 0, 255);
+            host.SetRecord(PropertyType.PropertyTypeGroup_Status, 1, 0x80, 0, 0, 128);
+            host.SetRecord(PropertyType.PropertyTypeGroup_Dyn, 1, 0x10, 0x27, 0, 0, 5, 0);
+            host.SetRecord(PropertyType.PropertyTypeGroup_Dyn, 16 + 2, 1, 2, 0, 0, 3, 0);
+            host.SetRecord(PropertyType.PropertyTypeGroup_Failure, 1, 4, 1, 2, 1, 0, 51);
             DeviceWrapper dw = host.Device;
 
             using (DeviceConnection c = host.Connect())
@@ -352,8 +349,8 @@ namespace Dalie64.DcaApp.Tests
             DeviceWrapper dw = host.Device;
             dw.DevECGs[2].Type = 1;
             dw.AssignEcg(dw.ECGs[0], dw.DevECGs[2]);
-            SetRecord(host, PropertyType.PropertyTypeGeneralFailure, 0, 0x08, 0, 0, 1, 0, 0);
-            SetRecord(host, PropertyType.PropertyTypeTestResult, 2, 0x01, 255, 0x78, 0);
+            host.SetRecord(PropertyType.PropertyTypeGeneralFailure, 0, 0x08, 0, 0, 1, 0, 0);
+            host.SetRecord(PropertyType.PropertyTypeTestResult, 2, 0x01, 255, 0x78, 0);
 
             using (DeviceConnection c = host.Connect())
             {
@@ -376,7 +373,7 @@ namespace Dalie64.DcaApp.Tests
         {
             TestHost host = TestHost.Create(4);
             host.Gateway.NextCommandReply = reply;
-            SetRecord(host, PropertyType.PropertyTypeEVG_Static, 0, 0xAB, 0xCD, 0xEF, 2);
+            host.SetRecord(PropertyType.PropertyTypeEVG_Static, 0, 0xAB, 0xCD, 0xEF, 2);
 
             host.Device.EasyReplace(host.Indicator);
 
@@ -399,15 +396,15 @@ namespace Dalie64.DcaApp.Tests
         [Fact]
         public void RestoreWritesTheSavedChannelModelToTheDevice()
         {
-            (_, XmlDocument doc) = SavedAssigned();
+            XmlDocument doc = SavedAssigned();
             TestHost host = Load(doc.OuterXml);
-            SetRecord(host, PropertyType.PropertyTypeEVG_Static, 1, 0, 0, 0, 0);
+            host.SetRecord(PropertyType.PropertyTypeEVG_Static, 1, 0, 0, 0, 0);
 
             host.Device.Restore(host.Indicator);
 
-            Assert.Equal(new byte[] { 0x12, 0x34, 0x01, 1, 0, 0, 0x64, 0x19 }, Element(host, PropertyType.PropertyTypeEVG_Static, 1));
-            Assert.Equal(new byte[] { 6, 0, 1, 0 }, Element(host, PropertyType.PropertyTypeEVG_Prop, 1));
-            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66 }, Element(host, PropertyType.PropertyTypeGTIN, 1));
+            Assert.Equal(new byte[] { 0x12, 0x34, 0x01, 1, 0, 0, 0x64, 0x19 }, host.Element(PropertyType.PropertyTypeEVG_Static, 1));
+            Assert.Equal(new byte[] { 6, 0, 1, 0 }, host.Element(PropertyType.PropertyTypeEVG_Prop, 1));
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66 }, host.Element(PropertyType.PropertyTypeGTIN, 1));
             Assert.Equal(Flag.Assigned, host.Device.ECGs[0].StateFlag);
             Assert.Equal(new byte[] { 4, 1, 5 }, host.Gateway.Commands.Select(c => c[0]).Where(b => b != 2).ToArray());
         }

@@ -34,11 +34,6 @@ namespace Dalie64.DcaApp.Tests
         private static readonly byte[] GTIN = { 0x00, 0x11, 0x22, 0x33, 0x44, 0x55 };
         private static readonly byte[] CONST_LIGHT = { 51, 0x01, 0x00, 0x00, 0x20, 204, 0x10, 0x00, 0x02, 0x00 };
 
-        private static byte[] Element(TestHost host, PropertyType type, int index) => host.Gateway.Element((int)type, index);
-
-        private static void SetRecord(TestHost host, PropertyType type, int index, params byte[] bytes) =>
-            Array.Copy(bytes, Element(host, type, index), bytes.Length);
-
         private static void Run(TestHost host, Action<DeviceConnection> job)
         {
             using (DeviceConnection c = host.Connect())
@@ -49,11 +44,11 @@ namespace Dalie64.DcaApp.Tests
         private static TestHost ReadDevice()
         {
             TestHost host = TestHost.Create(4, null, PARAMS);
-            SetRecord(host, PropertyType.PropertyTypeInputTable, 1, INPUT);
+            host.SetRecord(PropertyType.PropertyTypeInputTable, 1, INPUT);
             for (int j = 0; j < INSTANCES.Length; j++)
-                SetRecord(host, PropertyType.PropertyTypeInstanceTable, 2 + j, INSTANCES[j]);
-            SetRecord(host, PropertyType.PropertyTypeGTIN, 65, GTIN);
-            SetRecord(host, PropertyType.PropertyTypeConstLightTable, 0, CONST_LIGHT);
+                host.SetRecord(PropertyType.PropertyTypeInstanceTable, 2 + j, INSTANCES[j]);
+            host.SetRecord(PropertyType.PropertyTypeGTIN, 65, GTIN);
+            host.SetRecord(PropertyType.PropertyTypeConstLightTable, 0, CONST_LIGHT);
             Run(host, c => host.Device.ReadInputProperties(c, host.Indicator));
             return host;
         }
@@ -169,7 +164,7 @@ namespace Dalie64.DcaApp.Tests
             TestHost host = ReadDevice();
             foreach (PropertyType t in new[] { PropertyType.PropertyTypeInputTable, PropertyType.PropertyTypeInstanceTable, PropertyType.PropertyTypeGTIN })
                 for (int i = 0; i < 128 && (t != PropertyType.PropertyTypeInputTable || i < 32); i++)
-                    Array.Clear(Element(host, t, i));
+                    Array.Clear(host.Element(t, i));
 
             Run(host, c =>
             {
@@ -178,23 +173,23 @@ namespace Dalie64.DcaApp.Tests
                 host.Device.WriteGTINPropTable(c, host.Indicator);
             });
 
-            Assert.Equal(INPUT, Element(host, PropertyType.PropertyTypeInputTable, 1));
-            Assert.Equal(DevInput.INPUT_UNASSIGNED, Element(host, PropertyType.PropertyTypeInputTable, 0)[0]);
+            Assert.Equal(INPUT, host.Element(PropertyType.PropertyTypeInputTable, 1));
+            Assert.Equal(DevInput.INPUT_UNASSIGNED, host.Element(PropertyType.PropertyTypeInputTable, 0)[0]);
             for (int j = 0; j < INSTANCES.Length; j++)
-                Assert.Equal(INSTANCES[j], Element(host, PropertyType.PropertyTypeInstanceTable, 2 + j));
-            Assert.Equal(GTIN, Element(host, PropertyType.PropertyTypeGTIN, 65));
+                Assert.Equal(INSTANCES[j], host.Element(PropertyType.PropertyTypeInstanceTable, 2 + j));
+            Assert.Equal(GTIN, host.Element(PropertyType.PropertyTypeGTIN, 65));
         }
 
         [Fact]
         public void WriteConstLightTableWritesTheCalibrationThatWasRead()
         {
             TestHost host = ReadDevice();
-            Array.Clear(Element(host, PropertyType.PropertyTypeConstLightTable, 0));
+            Array.Clear(host.Element(PropertyType.PropertyTypeConstLightTable, 0));
 
             Run(host, c => host.Device.WriteConstLightTable(c, host.Indicator));
 
-            Assert.Equal(CONST_LIGHT, Element(host, PropertyType.PropertyTypeConstLightTable, 0));
-            Assert.All(Enumerable.Range(1, 15), i => Assert.All(Element(host, PropertyType.PropertyTypeConstLightTable, i), b => Assert.Equal(0xFF, b)));
+            Assert.Equal(CONST_LIGHT, host.Element(PropertyType.PropertyTypeConstLightTable, 0));
+            Assert.All(Enumerable.Range(1, 15), i => Assert.All(host.Element(PropertyType.PropertyTypeConstLightTable, i), b => Assert.Equal(0xFF, b)));
         }
 
         [Fact]
@@ -213,10 +208,10 @@ namespace Dalie64.DcaApp.Tests
 
             Run(host, c => dw.InputCommissioning(c, host.Indicator));
 
-            Assert.Equal(new byte[] { 0x03, 0x02, 0x03 }, Element(host, PropertyType.PropertyTypeInputCommissioningTable, 3));
-            Assert.Equal(new byte[] { 0x01, 0x01, 0x12 }, Element(host, PropertyType.PropertyTypeInputCommissioningTable, 5));
-            Assert.Equal(new byte[] { 0x01, 0x00, 0x12 }, Element(host, PropertyType.PropertyTypeInputCommissioningTable, 2));
-            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF }, Element(host, PropertyType.PropertyTypeInputCommissioningTable, 6));
+            Assert.Equal(new byte[] { 0x03, 0x02, 0x03 }, host.Element(PropertyType.PropertyTypeInputCommissioningTable, 3));
+            Assert.Equal(new byte[] { 0x01, 0x01, 0x12 }, host.Element(PropertyType.PropertyTypeInputCommissioningTable, 5));
+            Assert.Equal(new byte[] { 0x01, 0x00, 0x12 }, host.Element(PropertyType.PropertyTypeInputCommissioningTable, 2));
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF }, host.Element(PropertyType.PropertyTypeInputCommissioningTable, 6));
             Assert.Equal((Flag.Assigned, 3, 3), (gi.CommissionFlag, gi.RefIndex, gi.OriginIndex));
             Assert.Equal((Flag.Assigned, 5, 5), (md.CommissionFlag, md.RefIndex, md.OriginIndex));
             Assert.Same(md, dw.DevInstance(5).LinkedItem);
@@ -227,8 +222,8 @@ namespace Dalie64.DcaApp.Tests
         public void ReadInputStatusTakesInstanceStatesAndMotionDiagnostics()
         {
             TestHost host = ReadDevice();
-            SetRecord(host, PropertyType.PropertyTypeInputStatusTable, 3, 1, 0x01, 0x2C);
-            SetRecord(host, PropertyType.PropertyTypeMotionInTable, 0, 2, 1, 0x02, 0x58);
+            host.SetRecord(PropertyType.PropertyTypeInputStatusTable, 3, 1, 0x01, 0x2C);
+            host.SetRecord(PropertyType.PropertyTypeMotionInTable, 0, 2, 1, 0x02, 0x58);
 
             Run(host, c => host.Device.ReadInputStatus(c, host.Indicator));
 
@@ -270,8 +265,8 @@ namespace Dalie64.DcaApp.Tests
         public void SerializeDiagWritesInputsAndMotionDiagnostics()
         {
             TestHost host = ReadDevice();
-            SetRecord(host, PropertyType.PropertyTypeInputStatusTable, 2, 1, 0x00, 0x07);
-            SetRecord(host, PropertyType.PropertyTypeMotionInTable, 0, 2, 1, 0x01, 0x2C);
+            host.SetRecord(PropertyType.PropertyTypeInputStatusTable, 2, 1, 0x00, 0x07);
+            host.SetRecord(PropertyType.PropertyTypeMotionInTable, 0, 2, 1, 0x01, 0x2C);
             Run(host, c => host.Device.ReadInputStatus(c, host.Indicator));
 
             XmlElement root = host.Device.SerializeDiag().DocumentElement;

@@ -50,8 +50,6 @@ namespace Dalie64.DcaApp.Tests
         private static string Records(Tpl tpl) =>
             string.Join(" ", tpl.Commands.Select(c => Convert.ToHexString(c.ToPropertyBytes(tpl.Mode, tpl.IsOverwritable))));
 
-        private static byte[] Element(TestHost host, PropertyType type, int index) => host.Gateway.Element((int)type, index);
-
         #region Jobs
         [Fact]
         public void WriteScenes_ReadScenes_RestoresMapFadeTimesAndItems()
@@ -101,7 +99,7 @@ namespace Dalie64.DcaApp.Tests
 
             Assert.Single(host.Indicator.Messages);
             Assert.Contains("'Scene 3'", host.Indicator.Messages[0]);
-            Assert.Equal(0, Element(host, PropertyType.PropertyTypeScene_KnxMap, 2)[0]);   // map not written
+            Assert.Equal(0, host.Element(PropertyType.PropertyTypeScene_KnxMap, 2)[0]);   // map not written
         }
 
         [Fact]
@@ -118,7 +116,7 @@ namespace Dalie64.DcaApp.Tests
                 Assert.True(dw.WriteScenes(conn, host.Indicator, false));
 
             Assert.Single(host.Indicator.Messages);
-            Assert.Equal(Records(new[] { GroupItem(host, 9) }, 1), Convert.ToHexString(Element(host, PropertyType.PropertyTypeScene_ItemValue, 0)));
+            Assert.Equal(Records(new[] { GroupItem(host, 9) }, 1), Convert.ToHexString(host.Element(PropertyType.PropertyTypeScene_ItemValue, 0)));
         }
 
         [Fact]
@@ -178,7 +176,7 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(efx0, Records(dw.Effects[0].Steps, 0));
             Assert.Equal(efx3, Records(dw.Effects[3].Steps, 3));
             Assert.Equal(2, dw.Effects[0].Mode);
-            Assert.Equal(10, Element(host, PropertyType.PropertyTypeEFX_Step, 0).Length);
+            Assert.Equal(10, host.Element(PropertyType.PropertyTypeEFX_Step, 0).Length);
             Assert.False(dw.HasDirtyEffect);
         }
 
@@ -228,8 +226,8 @@ namespace Dalie64.DcaApp.Tests
             using (DeviceConnection conn = host.Connect())
                 host.Device.WriteTemplateTestCommand(conn, host.Indicator, cmd);
 
-            Assert.Equal(t2.GetMemberBytes(), Element(host, PropertyType.PropertyTypeColourC_Assign, 2));
-            Assert.Equal(0x01, Element(host, PropertyType.PropertyTypeColourC_Assign, 2)[2]);
+            Assert.Equal(t2.GetMemberBytes(), host.Element(PropertyType.PropertyTypeColourC_Assign, 2));
+            Assert.Equal(0x01, host.Element(PropertyType.PropertyTypeColourC_Assign, 2)[2]);
             Assert.Equal(new byte[] { 1, 2, 0 }, host.Gateway.Commands.Last());
         }
 
@@ -437,7 +435,7 @@ namespace Dalie64.DcaApp.Tests
                 Assert.True(dw.WriteScenes(conn, host.Indicator, false));
 
             Assert.Equal(2, host.Indicator.Messages.Count);
-            Assert.Equal(new byte[] { 1, 2, 40, 40, 40, 6 }, Enumerable.Range(0, 6).Select(i => Element(host, PropertyType.PropertyTypeScene_KnxMap, i)[0]));
+            Assert.Equal(new byte[] { 1, 2, 40, 40, 40, 6 }, Enumerable.Range(0, 6).Select(i => host.Element(PropertyType.PropertyTypeScene_KnxMap, i)[0]));
             Assert.Equal(2, dw.Scenes[1].KnxSceneNumber);
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows;
 using Dalie64.DcaApp;
@@ -57,5 +58,15 @@ namespace Dalie64.DcaApp.Tests
         public DeviceConnection Connect() => Manager.GetConnection(Device.ObjIndex, true);
 
         public ParameterInstanceRef Parameter(string name) => BaseDevice.Parameters.Find(p => p.Name == name);
+
+        /// <summary>
+        /// One entry (0-based) of a table of the device
+        /// </summary>
+        public byte[] Element(DeviceConnection.PropertyType type, int index) => Gateway.Element((int)type, index);
+
+        /// <summary>
+        /// Sets the first bytes of one entry of a table of the device
+        /// </summary>
+        public void SetRecord(DeviceConnection.PropertyType type, int index, params byte[] bytes) => Array.Copy(bytes, Element(type, index), bytes.Length);
     }
 }
