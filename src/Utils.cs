@@ -111,7 +111,7 @@ namespace Dalie64.DcaApp
             return int.TryParse(theElement.GetAttribute(theName), out int value) ? value : theDefault;
         }
 
-        // colour helpers begin
+        // colour kinds
         /// <summary>
         /// Gets the colour kind a template function sets: NoColor for functions without a colour,
         /// None for codes that are no function
@@ -156,6 +156,5 @@ namespace Dalie64.DcaApp
             return (type & (ColorValueType.TunableWhite | ColorValueType.RGB | ColorValueType.RGBW | ColorValueType.XY)) != 0
                 && (type & ColorValueType.None) == 0;
         }
-        // colour helpers end
     }
 }
