@@ -163,11 +163,11 @@ namespace Dalie64.DcaApp
         }
 
         /// <summary>
-        /// Gets or sets whether a channel is linked to this device ECG
+        /// Gets or sets whether a channel is linked to this device ECG; never while the ETS index names no channel
         /// </summary>
         public bool IsAssigned
         {
-            get => mIsAssigned;
+            get => mIsAssigned && mEtsIndex >= 0 && mEtsIndex < MAX_ECG_COUNT;
             set { if (value != mIsAssigned) { mIsAssigned = value; NotifyPropertyChanged(nameof(IsAssigned)); } }
         }
 
