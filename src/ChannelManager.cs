@@ -30,12 +30,9 @@ namespace Dalie64.DcaApp
                 doc.LoadXml(BaseDevice.PluginData);
                 Device.Initialize(doc.DocumentElement, theIndicator, doc.DocumentElement.GetAttribute("type"));
             }
-            else
-            {
-                // without stored data the push buttons size their slots from the ETS parameters
-                foreach (BtnInput item in Device.PBs)
-                    item.InitProperties();
-            }
+            // the push buttons size their slots from the ETS parameters and follow their changes from here on
+            foreach (BtnInput item in Device.PBs)
+                item.InitProperties();
             Device.IsInitialized = true;
         }
 

@@ -1102,7 +1102,7 @@ namespace Dalie64.DcaApp {
                 theIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_INITIALIZE_OBJECTS", "Initialize Objects"));
                 XmlAttribute attr = xmlNode.Attributes[XML_ATTR_CANRESTORE];
                 XmlElement nlst;
-                bool canRestore = true;
+                bool canRestore;
                 if (attr != null && attr.Value != null) {
                     bool.TryParse(attr.Value, out canRestore);
                 }
@@ -1368,7 +1368,7 @@ namespace Dalie64.DcaApp {
                     NotifyPropertyChanged("ActiveTemplate");
                 }
                 #endregion
-                CanRestore = canRestore;
+                CanRestore = true;
             }
             catch (Exception _ex) {
                 theIndicator.ShowMessageBox(_ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Fatal Error"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);

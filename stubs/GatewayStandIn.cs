@@ -1,7 +1,7 @@
 // Stand-in for the DALI gateway device on the bus (no device is reachable here). It keeps each property as
 // elements of bytes as written, answers what it holds, carries out a command written to the command property
-// and leaves the reply "done" (byte 0 = 0), and on the ECG commissioning command takes the commissioning
-// records into its ECG property table. It is a plain stand-in, not a model of the device.
+// and leaves the reply "done" (byte 0 = 0), and on the ECG and input commissioning commands takes the
+// commissioning records into its ECG property and instance tables. It is a plain stand-in, not a model of the device.
 using System;
 using System.Collections.Generic;
 using Knx.Ets.Sdk.Communication;
@@ -19,7 +19,10 @@ namespace Stubs.Device
         public const int PID_ECG_PROP = 53;
         public const int PID_ECG_STATIC = 54;
         public const int PID_COMMISSION_SYNC = 61;
+        public const int PID_INSTANCE_TABLE = 64;
+        public const int PID_INPUT_COMMISSIONING = 66;
         public const byte CMD_PLUGIN_SYNC = 1;
+        public const byte CMD_MD_SYNC = 2;
         public const int ECG_COUNT = 64;
 
         private class Property
@@ -154,6 +157,20 @@ namespace Stubs.Device
                         prop[2] = sync[2];
                         prop[3] = sync[3];
                     }
+                }
+            }
+            if (thePropertyId == PID_COMMAND && theCommand[0] == CMD_MD_SYNC)
+            {
+                // ETS index, detail and coded instance count of each commissioning record go into bytes 4-6
+                // of its instance; an empty record clears them, an unassigned one leaves the instance
+                Property instances = Get(PID_INSTANCE_TABLE, true);
+                for (int i = 0; i < instances.Elements.Count; i++)
+                {
+                    byte[] record = Element(PID_INPUT_COMMISSIONING, i);
+                    if (record[0] == 0xFE)
+                        Array.Fill(instances.Elements[i], (byte)0xFF, 4, 3);
+                    else if (record[0] != 0xFF)
+                        Array.Copy(record, 0, instances.Elements[i], 4, 3);
                 }
             }
             byte[] reply = NextCommandReply ?? new byte[theCommandProperty.Size];

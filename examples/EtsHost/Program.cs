@@ -43,7 +43,7 @@ namespace EtsHost
 
     /// <summary>
     /// Does the host's part for one gateway with a device stand-in, then runs the operations named on the
-    /// command line in order. Usage: EtsHost [--ecgs N] [--answer yes|no] [--lang FILE] OPERATION...
+    /// command line in order. Usage: EtsHost [--ecgs N] [--answer yes|no] [--lang FILE] [--stored FILE] OPERATION...
     /// where an operation is NAME or NAME:ARG[:ARG].
     /// </summary>
     internal static class Program
@@ -56,13 +56,15 @@ namespace EtsHost
             string lang = Option(ops, "--lang", null);
             if (lang != null)
                 Localization.XmlLangDictionary.Load(lang);
+            string stored = Option(ops, "--stored", null);
 
-            DeviceInstance device = new DeviceInstance("DALI Gateway", "1.1.10", new GatewayStandIn(ecgs));
+            DeviceInstance device = new DeviceInstance("DALI Gateway", "1.1.10", new GatewayStandIn(ecgs)) { PluginData = stored != null ? System.IO.File.ReadAllText(stored) : null };
             foreach (var (name, value) in new (string, object)[] {
                 ("NumECGs", 64), ("NumMDs", 16), ("EnablePushButtons", 1), ("DisableGenericInputs", 0),
                 ("Group_1_Description", "Hall"), ("ECG_1_Description", "Hall left"), ("ECG_2_Description", "Hall right"),
                 ("ECG_1_Type", 6), ("ECG_1_Group", 1), ("ECG_2_Type", 6), ("ECG_2_Group", 1),
-                ("MD_1_Description", "Corridor"), ("PB_1_Description", "Entrance"), ("TPL_1_Mode", 1) })
+                ("MD_1_Description", "Corridor"), ("MD_1_Sensors", 3), ("MD_1_NumPresence", 2), ("MD_1_NumBrightness", 1),
+                ("PB_1_Description", "Entrance"), ("GI_1_NumInstances", 2), ("TPL_1_Mode", 1) })
                 device.Parameters.Add(new ParameterInstanceRef(name, value));
             for (int i = 1; i <= BtnInput.MAX_BTN_COUNT; i++)
             {
@@ -120,6 +122,8 @@ namespace EtsHost
                         case "write-templates": d.WriteTemplates(c, ui); break;
                         case "read-templates": d.ReadTemplates(c, ui); break;
                         case "test-template": d.WriteTemplateTestCommand(c, ui, new CommandExtProp { CmdFunc = DeviceExtCommand.TemplateTest, Index = byte.Parse(a[1]), Target = 0 }); break;
+                        case "memory-bank": Console.WriteLine(d.SendCommand(new MemoryBankCmd { CmdFunc = DeviceExtCommand.MemoryBank, Bank = byte.Parse(a[1]), Param = byte.Parse(a[2]) }, c) && d.WaitForExtAnswer(c, 10, ui, out _, null) ? "  confirmed" : "  not confirmed"); break;
+                        case "calibrate": Console.WriteLine(d.SendCommand(new CalibrationCmd { CmdFunc = DeviceExtCommand.SaveCalibration, Index = byte.Parse(a[1]), Param = byte.Parse(a[2]) }, c) && d.WaitForExtAnswer(c, 10, ui, out _, null) ? "  confirmed" : "  not confirmed"); break;
                         case "validate-templates": Console.WriteLine(d.ValidateTplFunc()); break;
                         // configuration
                         case "save": d.Serialize().Save(a[1]); break;
@@ -138,11 +142,16 @@ namespace EtsHost
         {
             XmlDocument doc = new XmlDocument();
             doc.Load(file);
-            d.Initialize(doc.DocumentElement, ui, doc.DocumentElement.GetAttribute("type"));
+            if (doc.DocumentElement.Name == "Dalie64Controller")
+                d.InitWithOldXml(doc.DocumentElement, ui);
+            else
+                d.Initialize(doc.DocumentElement, ui, doc.DocumentElement.GetAttribute("type"));
         }
 
         private static void List(DeviceWrapper d)
         {
+            foreach (Group g in d.Groups.Where(g => !string.IsNullOrEmpty(g.Description)))
+                Console.WriteLine($"  group {g.Number} '{g.Description}'");
             foreach (DevECG e in d.DevECGs.Where(e => e.GroupIndex != Group.GROUP_MISSING))
                 Console.WriteLine($"  device ECG {e.Index}: type {e.Type}, subtype {e.SubType}, group {e.GroupIndex}, ETS channel {e.EtsIndex}");
             foreach (ECG e in d.ECGs.Where(e => e.DeviceEcg != null || e.StateFlag != ControllerItem.CommissioningFlag.NotPresent))

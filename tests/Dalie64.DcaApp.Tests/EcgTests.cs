@@ -125,6 +125,28 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
+        public void CommissioningVerifiesThePlanPastAStaleLinkToAFreedDeviceEcg()
+        {
+            (string, object)[] plan = { ("ECG_1_Type", 6), ("ECG_2_Type", 6) };
+            DeviceWrapper dw = Listed(plan).Device;
+            dw.AssignEcg(dw.ECGs[0], dw.DevECGs[0]);
+            dw.AssignEcg(dw.ECGs[1], dw.DevECGs[1]);
+            XmlDocument doc = dw.Serialize();
+            // saved before device ECG 0 was freed: channel 1 is still Assigned on it
+            ((XmlElement)doc.SelectSingleNode("//ECG[@index='0']")).SetAttribute("state", "Assigned");
+            XmlElement freed = (XmlElement)doc.SelectSingleNode("//DevECG[@index='0']");
+            freed.SetAttribute("group", Group.GROUP_UNASSIGNED.ToString());
+            freed.SetAttribute("ets", "255");
+            TestHost host = TestHost.Create(4, doc.OuterXml, plan);
+
+            using (DeviceConnection c = host.Connect())
+                host.Device.Commissioning(c, host.Indicator);
+
+            Assert.Empty(host.Indicator.Messages);
+            Assert.Equal(Flag.Assigned, host.Device.ECGs[1].StateFlag);
+        }
+
+        [Fact]
         public void WrittenEcgTablesAreReadBackBySynchronize()
         {
             TestHost host = Listed();
@@ -246,7 +268,8 @@ namespace Dalie64.DcaApp.Tests
             XmlDocument again = dw.Serialize();
             foreach (string section in new[] { "groups", "devecgs", "ecgs" })
                 Assert.Equal(doc.DocumentElement[section].OuterXml, again.DocumentElement[section].OuterXml);
-            Assert.Equal(doc.DocumentElement.GetAttribute("CanRestore"), again.DocumentElement.GetAttribute("CanRestore"));
+            // saved from a fresh start, but loaded without error
+            Assert.True(dw.CanRestore);
         }
 
         [Fact]

@@ -82,15 +82,19 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(5, gi.InputItems.Count);
         }
 
-        [Fact]
-        public void PushButtonCountsChangedInEtsRemapTheAssignedSlots()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void PushButtonCountsChangedInEtsRemapTheAssignedSlots(bool fromStoredData)
         {
             TestHost host = WithEmptyDevice();
+            host.Device.PBs[0].InputItems[2].CommissionFlag = Flag.PlanAssign;
+            host.Device.PBs[0].InputItems[3].CommissionFlag = Flag.Assigned;
+            if (fromStoredData)
+                host = TestHost.Create(4, host.Device.Serialize().OuterXml, PARAMS);
             BtnInput pb = host.Device.PBs[0];
             Assert.Equal(8, pb.InputItems.Count);
             IEtsInput b1i0 = pb.InputItems[2], b1i1 = pb.InputItems[3], free = pb.InputItems[1];
-            b1i0.CommissionFlag = Flag.PlanAssign;
-            b1i1.CommissionFlag = Flag.Assigned;
 
             host.Parameter("PB_1_NumInstances").Value = 3;
             Assert.Equal(12, pb.InputItems.Count);
@@ -199,12 +203,11 @@ namespace Dalie64.DcaApp.Tests
             DeviceWrapper dw = host.Device;
             IEtsInput gi = dw.GIs[0].InputItems[2];
             IEtsInput md = dw.MDs[0].InputItems[2];
-            // brightness moves from slot 3 to slot 5, GI slot 2 takes slot 3; the device agrees
+            // brightness moves from slot 3 to slot 5, GI slot 2 takes slot 3
             md.AssignTo(5);
             md.CommissionFlag = Flag.PlanExchange;
             gi.AssignTo(3);
             gi.CommissionFlag = Flag.PlanAssign;
-            Run(host, c => dw.WriteInstancePropTable(c, host.Indicator));
 
             Run(host, c => dw.InputCommissioning(c, host.Indicator));
 
