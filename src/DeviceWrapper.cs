@@ -703,6 +703,9 @@ namespace Dalie64.DcaApp {
             if (mMotionDetectorItems != null) //  null is possible during import/clone
             {
                 mMotionDetectorItems.Clear();
+                for (int k = 0; k < MdInput.MAX_MD_COUNT; k++) {
+                    mMotionDetectorItems.Add(new MdInput(this, k));
+                }
             }
 
             CanRestore = false;
@@ -1636,7 +1639,7 @@ namespace Dalie64.DcaApp {
                     _progress += 5;
                     System.Threading.Thread.Sleep(_delay);
                     bytes = theConnection.ReadProperty(PropertyType.PropertyTypeCommand, 1);
-                    if (!string.IsNullOrEmpty(theMessage)) {
+                    if (!string.IsNullOrEmpty(theMessage) && bytes != null) {
                         // When a message is given, it is formatted with reply bytes 1 and 2 as
                         // progress counters.
                         theProgressIndicator.ShowProgress(_progress, string.Format(theMessage, bytes[1].ToString(), bytes[2].ToString()));
@@ -1674,7 +1677,7 @@ namespace Dalie64.DcaApp {
                     _progress += 5;
                     System.Threading.Thread.Sleep(1000);
                     bytes = theConnection.ReadProperty(PropertyType.PropertyTypeExtCommand, 1);
-                    if (!string.IsNullOrEmpty(theMessage) && theProgressIndicator != null) {
+                    if (!string.IsNullOrEmpty(theMessage) && theProgressIndicator != null && bytes != null) {
                         theProgressIndicator.ShowProgress(_progress, string.Format(theMessage, bytes[1].ToString(), bytes[2].ToString()));
                     }
                     if (DateTime.Now.Subtract(_startTime) >= _timeOut) {
@@ -2396,7 +2399,7 @@ namespace Dalie64.DcaApp {
             }
             bool result = false;
             bool _wasBusy = IsBusy;
-            IsBusy = _wasBusy;
+            IsBusy = true;
             try {
                 Trace.Enter("WriteTemplates");
 
@@ -2457,7 +2460,7 @@ namespace Dalie64.DcaApp {
                     }
 
                     progressIndicator.ShowProgress(70, XmlLangDictionary.Get("PROGRESS_WRITETEMPLATES", "Write Templates"));
-                    connection.WriteProperty(PropertyType.PropertyTypeColourC_Event, _cmdBits, (ushort)_numOfCmds);
+                    connection.WriteProperty(PropertyType.PropertyTypeColourC_Event, _cmdBits, (ushort)Math.Min(_numOfCmds, MAX_TPL_COMMANDS));
 
                     // do the delay
                     System.Threading.Thread.Sleep(500);
@@ -2664,7 +2667,7 @@ namespace Dalie64.DcaApp {
             string _descr = string.Empty;
             bool result = true;
 
-            foreach (Templates.Tpl _tpl in mTemplateItems) {
+            foreach (Templates.Tpl _tpl in this.Templates) {
                 ColorValueType _validTypes = ColorValueType.NoColor;
                 ColorValueType _errorTypes = ColorValueType.NoColor;
 

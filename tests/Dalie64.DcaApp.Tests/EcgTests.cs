@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Xml;
 using Dalie64.DcaApp;
+using Knx.Ets.Sdk.Communication;
 using Xunit;
 using Flag = Dalie64.DcaApp.ControllerItem.CommissioningFlag;
 using PropertyType = Dalie64.DcaApp.DeviceConnection.PropertyType;
@@ -28,6 +29,28 @@ namespace Dalie64.DcaApp.Tests
             TestHost host = TestHost.Create(4, null, parameters);
             Sync(host);
             return host;
+        }
+
+        // the gateway's bus when the device does not answer the first poll of the command property
+        private sealed class FirstPollUnanswered : IPropertyAccess
+        {
+            private readonly IPropertyAccess mDevice;
+            private bool mPolled;
+
+            public FirstPollUnanswered(IPropertyAccess theDevice) => mDevice = theDevice;
+
+            public byte[] ReadProperty(int theObjectIndex, int thePropertyId, int theStart, int theCount)
+            {
+                if (thePropertyId == (int)PropertyType.PropertyTypeCommand && !mPolled)
+                {
+                    mPolled = true;
+                    return null;
+                }
+                return mDevice.ReadProperty(theObjectIndex, thePropertyId, theStart, theCount);
+            }
+
+            public bool WriteProperty(int theObjectIndex, int thePropertyId, int theStart, int theCount, byte[] theData) =>
+                mDevice.WriteProperty(theObjectIndex, thePropertyId, theStart, theCount, theData);
         }
 
         [Fact]
@@ -96,7 +119,8 @@ namespace Dalie64.DcaApp.Tests
             dw.AssignEcg(dw.ECGs[0], dw.DevECGs[1]);
             dw.AssignEcg(dw.ECGs[1], dw.DevECGs[3]);
 
-            using (DeviceConnection c = host.Connect())
+            // an unanswered poll is polled again
+            using (DeviceConnection c = new DeviceConnection(new FirstPollUnanswered(host.Gateway), dw.ObjIndex))
                 dw.Commissioning(c, host.Indicator);
 
             Assert.Empty(host.Indicator.Messages);

@@ -262,6 +262,11 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(3, md.InputItems.Count);
             Assert.All(md.InputItems.Concat(dw.PBs[0].InputItems), i => Assert.Equal((Flag.NotAssigned, -1), (i.CommissionFlag, i.RefIndex)));
             Assert.Null(dw.DevInstance(2).LinkedItem);
+
+            // a cleared device takes its motion detectors from a file again
+            dw.Clear();
+            dw.Initialize(doc.DocumentElement, host.Indicator, DeviceWrapper.XML_ATTR_TYPTOKEN);
+            Assert.Equal((4096, 20, "Flur"), (dw.MDs[0].MaxMeasuredValue, dw.MDs[0].MinLightValue, dw.MDs[0].Description));
         }
 
         [Fact]

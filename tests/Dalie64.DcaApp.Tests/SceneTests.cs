@@ -213,6 +213,15 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(new ControllerItem[] { dw.Groups[15], dw.ECGs[63] }, t4.Members);
             Assert.Equal(3, dw.TplCmdCount);
             Assert.False(dw.HasDirtyTemplate);
+
+            // commands past the table's size are left out, and no record is written past it
+            for (int i = 0; i < DeviceWrapper.MAX_TPL_COMMANDS; i++)
+                t4.Commands.Add(Command(t4, TplFunc.SwitchOn, 1, 0));
+            using (DeviceConnection conn = host.Connect())
+            {
+                Assert.True(dw.WriteTemplates(conn, host.Indicator));
+                Assert.Equal(DeviceWrapper.MAX_TPL_COMMANDS, conn.ReadPropertyTableSize(PropertyType.PropertyTypeColourC_Event));
+            }
         }
 
         [Fact]
