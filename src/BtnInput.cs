@@ -243,7 +243,7 @@ namespace Dalie64.DcaApp
             attr.Value = mNumberOfInstances.ToString();
             device.Attributes.Append(attr);
 
-            XmlElement instances = doc.CreateElement("Instances");
+            XmlElement instances = doc.CreateElement(XML_NODE_INSTANCES);
             // Only as many slots as the current counts allow are written, even when the list holds
             // more.
             int itemsCount = Math.Min(mItems.Count, mNumberOfInstances * mNumberOfButtons * 2);
@@ -295,7 +295,7 @@ namespace Dalie64.DcaApp
             // Instanzen des Eingangs ...
             foreach (XmlElement childNode in theElement.ChildNodes)
             {
-                if (childNode.Name.Equals("Instances", StringComparison.InvariantCultureIgnoreCase) &&
+                if (childNode.Name.Equals(XML_NODE_INSTANCES, StringComparison.InvariantCultureIgnoreCase) &&
                     (childNode.HasChildNodes))
                 {
                     foreach (XmlElement innerNode in childNode.SelectNodes("EtsInstance"))

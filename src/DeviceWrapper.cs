@@ -1301,7 +1301,7 @@ namespace Dalie64.DcaApp {
                 if (nlst != null) {
                     foreach (XmlElement item in nlst.ChildNodes) {
                         try {
-                            XmlAttribute _attr = item.Attributes["index"];
+                            XmlAttribute _attr = item.Attributes[ControllerItem.XML_ATTR_INDEX];
                             if (_attr != null && !string.IsNullOrEmpty(_attr.Value) && int.TryParse(_attr.Value, out int id) && id < Effects.Count && id >= 0) {
                                 Effects[id].InitWithXml(this, item);
                                 // The dirty flags are set through the fields, because the setters
@@ -1490,7 +1490,7 @@ namespace Dalie64.DcaApp {
                 if (nlst != null) {
                     foreach (XmlElement item in nlst.ChildNodes) {
                         try {
-                            XmlAttribute _attr = item.Attributes["index"];
+                            XmlAttribute _attr = item.Attributes[ControllerItem.XML_ATTR_INDEX];
                             if (_attr != null && !string.IsNullOrEmpty(_attr.Value) && int.TryParse(_attr.Value, out int id) && id < Effects.Count && id >= 0) {
                                 Effects[id].InitWithOldXml(this, item);
                             }
@@ -1774,7 +1774,7 @@ namespace Dalie64.DcaApp {
                 if (_item != null && _item.GTIN != 0) {
                     byte[] _val = BitConverter.GetBytes(_item.GTIN);
                     Array.Reverse(_val);
-                    Array.Copy(_val, 2, _bytes, (64 + _item.Index) * DeviceConnection.ByteCount(PropertyType.PropertyTypeGTIN), DeviceConnection.ByteCount(PropertyType.PropertyTypeGTIN));
+                    Array.Copy(_val, 2, _bytes, (DevECG.MAX_ECG_COUNT + _item.Index) * DeviceConnection.ByteCount(PropertyType.PropertyTypeGTIN), DeviceConnection.ByteCount(PropertyType.PropertyTypeGTIN));
                 }
             }
 
@@ -1791,7 +1791,7 @@ namespace Dalie64.DcaApp {
             byte[] _bytes = new byte[DeviceConnection.ByteCountTotal(PropertyType.PropertyTypeConstLightTable)];
             using (MemoryStream _stream = new MemoryStream(_bytes)) {
                 foreach (MdInput motion in MDs) {
-                    if (motion != null && motion.MaxMeasuredValue != motion.MinMeasuredValue && motion.MaxMeasuredValue != 65535) {
+                    if (motion != null && motion.MaxMeasuredValue != motion.MinMeasuredValue && motion.MaxMeasuredValue != MdInput.NOT_CALIBRATED) {
                         ConstLightProp _data = new ConstLightProp() {
                             ValMin = (byte)Math.Round(motion.MinLightValue * 255D / 100),
                             MeasuredMin = (ushort)(((motion.MinMeasuredValue & 0xFF00) >> 8) | ((motion.MinMeasuredValue & 0xFF) << 8)),
@@ -4039,7 +4039,7 @@ namespace Dalie64.DcaApp {
 
             foreach (DevECG _dev in this.mDevEcgs) {
                 // Device ECGs with group index 255 are not written.
-                if (_dev.Index < DevECG.MAX_ECG_COUNT && _dev.GroupIndex != 255) {
+                if (_dev.Index < DevECG.MAX_ECG_COUNT && _dev.GroupIndex != Group.GROUP_MISSING) {
                     XmlNode _dNode = _dev.ToXml(this, _xmlDoc);
                     if (_dNode != null) {
                         _node.AppendChild(_dNode);
@@ -4099,7 +4099,7 @@ namespace Dalie64.DcaApp {
             _root.AppendChild(_node);
             foreach (DevInput _inp in this.mDevInputs) {
                 // Inputs with a long address of 0x00FFFFFF or above are not written.
-                if (_inp != null && _inp.LongAddress < 0x00FFFFFF) {
+                if (_inp != null && _inp.LongAddress < DevInput.LONGADR_UNASSIGNED) {
                     XmlNode _iNode = _inp.ToXml(this, _xmlDoc);
                     if (_iNode != null) {
                         _node.AppendChild(_iNode);
@@ -4171,7 +4171,7 @@ namespace Dalie64.DcaApp {
             XmlElement _node = _xmlDoc.CreateElement(XML_NODE_INPUTS);
             _root.AppendChild(_node);
             foreach (DevInput _inp in this.mDevInputs) {
-                if (_inp != null && _inp.LongAddress < 0x00FFFFFF) {
+                if (_inp != null && _inp.LongAddress < DevInput.LONGADR_UNASSIGNED) {
                     XmlNode _iNode = _inp.ToXml(this, _xmlDoc);
                     if (_iNode != null) {
                         _node.AppendChild(_iNode);
