@@ -64,7 +64,7 @@ namespace Dalie64.DcaApp
             Name = theName;
         }
 
-        public string ImagePath { get { return string.Format(IMAGE_RESOURCE_PATH + "/png/pushbutton.png"); } }
+        public string ImagePath { get { return IMAGE_RESOURCE_PATH + "/png/pushbutton.png"; } }
 
         /// <summary>
         /// These setters update the count without resizing or notifying, so SetCodedInstanceCount
@@ -233,9 +233,8 @@ namespace Dalie64.DcaApp
             XmlElement device = base.ToXml(theDevice, doc);
 
             // Anzahl der Kanäle eines F-Tasters
-            int iNumberValue = mNumberOfButtons;
             XmlAttribute attr = doc.CreateAttribute("fold");
-            attr.Value = iNumberValue.ToString();
+            attr.Value = mNumberOfButtons.ToString();
             device.Attributes.Append(attr);
 
             //   Anzahl der Instanzen

@@ -403,11 +403,11 @@ namespace Dalie64.DcaApp {
             // state back to this device. Clear drops the list so it is rebuilt fresh.
             get {
                 if (mEffectItems == null) {
-                    mEffectItems = new List<Dalie64.DcaApp.Effects.Effect>((int)MAX_EFFECTS);
+                    mEffectItems = new List<Dalie64.DcaApp.Effects.Effect>(MAX_EFFECTS);
                     for (int i = 0; i < MAX_EFFECTS; ++i) {
                         Dalie64.DcaApp.Effects.Effect efx = new Dalie64.DcaApp.Effects.Effect(this, i);
                         mEffectItems.Add(efx);
-                        efx.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.Effect_PropertyChanged);
+                        efx.PropertyChanged += this.Effect_PropertyChanged;
                     }
                 }
                 return mEffectItems;
@@ -465,11 +465,11 @@ namespace Dalie64.DcaApp {
         public List<Dalie64.DcaApp.Scenes.Scene> Scenes {
             get {
                 if (mSceneItems == null) {
-                    mSceneItems = new List<Dalie64.DcaApp.Scenes.Scene>((int)MAX_SCENES);
+                    mSceneItems = new List<Dalie64.DcaApp.Scenes.Scene>(MAX_SCENES);
                     for (int i = 0; i < MAX_SCENES; ++i) {
                         Dalie64.DcaApp.Scenes.Scene scene = new Dalie64.DcaApp.Scenes.Scene(this, i);
                         mSceneItems.Add(scene);
-                        scene.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.Scene_PropertyChanged);
+                        scene.PropertyChanged += this.Scene_PropertyChanged;
                     }
                 }
                 return mSceneItems;
@@ -527,11 +527,11 @@ namespace Dalie64.DcaApp {
         public List<Dalie64.DcaApp.Templates.Tpl> Templates {
             get {
                 if (mTemplateItems == null) {
-                    mTemplateItems = new List<Dalie64.DcaApp.Templates.Tpl>((int)MAX_TEMPLATES);
+                    mTemplateItems = new List<Dalie64.DcaApp.Templates.Tpl>(MAX_TEMPLATES);
                     for (int i = 0; i < MAX_TEMPLATES; ++i) {
                         Dalie64.DcaApp.Templates.Tpl tpl = new Dalie64.DcaApp.Templates.Tpl(this, i);
                         mTemplateItems.Add(tpl);
-                        tpl.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.Tpl_PropertyChanged);
+                        tpl.PropertyChanged += this.Tpl_PropertyChanged;
                     }
                 }
                 return mTemplateItems;
@@ -850,12 +850,12 @@ namespace Dalie64.DcaApp {
             if (theType == EtsInputController.ETS_INPUT_MD) {
                 if (this.MDs.Count > theTypeIndex) {
                     theController = this.MDs[theTypeIndex];
-                    if (theController != null && this.MDs[theTypeIndex].SensorsAvailable != Dalie64.DcaApp.MdInput.MdType.NotAssigned) {
+                    if (theController != null && this.MDs[theTypeIndex].SensorsAvailable != MdInput.MdType.NotAssigned) {
                         // For MDs, a low nibble of 0 selects a presence item and anything else
                         // selects a brightness item. The high nibble is the index within that
                         // kind.
                         if ((theItemRef & 0x0F) == 0) {
-                            if (this.MDs[theTypeIndex].SensorsAvailable != Dalie64.DcaApp.MdInput.MdType.BrightnessOnly) {
+                            if (this.MDs[theTypeIndex].SensorsAvailable != MdInput.MdType.BrightnessOnly) {
                                 _index = (theItemRef & 0xF0) >> 4;
                                 // Indices past the count wrap modulo the count. A count of zero
                                 // maps to 0.
@@ -864,7 +864,7 @@ namespace Dalie64.DcaApp {
                                 }
                             }
                         } else {
-                            if (this.MDs[theTypeIndex].SensorsAvailable != Dalie64.DcaApp.MdInput.MdType.MotionOnly) {
+                            if (this.MDs[theTypeIndex].SensorsAvailable != MdInput.MdType.MotionOnly) {
                                 _index = (theItemRef & 0xF0) >> 4;
                                 if (_index >= this.MDs[theTypeIndex].NumberOfBrightness) {
                                     _index = (this.MDs[theTypeIndex].NumberOfBrightness == 0) ? 0 : _index % this.MDs[theTypeIndex].NumberOfBrightness;
@@ -1869,8 +1869,8 @@ namespace Dalie64.DcaApp {
                                 // own index, and an ECG sorts by its index plus MAX_GROUP_COUNT.
                                 // So group 3 sorts as 3, and ECG 3 sorts as 3 + MAX_GROUP_COUNT,
                                 // after every group.
-                                int first_ecg = (first.Item is Dalie64.DcaApp.Group) ? first.ItemIndex : first.ItemIndex + Dalie64.DcaApp.Group.MAX_GROUP_COUNT;
-                                int second_ecg = (second.Item is Dalie64.DcaApp.Group) ? second.ItemIndex : second.ItemIndex + Dalie64.DcaApp.Group.MAX_GROUP_COUNT;
+                                int first_ecg = (first.Item is Group) ? first.ItemIndex : first.ItemIndex + Group.MAX_GROUP_COUNT;
+                                int second_ecg = (second.Item is Group) ? second.ItemIndex : second.ItemIndex + Group.MAX_GROUP_COUNT;
                                 if (first_ecg < second_ecg) {
                                     return -1;
                                 }
@@ -1883,7 +1883,7 @@ namespace Dalie64.DcaApp {
                                 // ECGs that belong to a group are not written as their own scene
                                 // items; the group entry covers them. The user is warned only once
                                 // per write, and Cancel aborts the whole write.
-                                if (_aItem.Item is ECG _itemEcg && _itemEcg.GroupIndex < Dalie64.DcaApp.Group.MAX_GROUP_COUNT) {
+                                if (_aItem.Item is ECG _itemEcg && _itemEcg.GroupIndex < Group.MAX_GROUP_COUNT) {
                                     if (duplActionsFound == false) {
                                         string _msg = string.Format(XmlLangDictionary.Get("MSGBOX_SCENE_GROUPECG", "Scene '{0}' contains ecg items which are assigned to a group. These items will be ignored."), _scene.Name);
                                         if (progressIndicator.ShowMessageBox(_msg, XmlLangDictionary.Get("DIALOG_CAPTION_WARN", "Warning"), System.Windows.MessageBoxButton.OKCancel, System.Windows.MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Cancel) {
@@ -1972,13 +1972,13 @@ namespace Dalie64.DcaApp {
                 }
 
                 // clear collections to overwrite
-                UIAction.DoInvoke(new Action(() => {
+                UIAction.DoInvoke(() => {
                     for (int i = 0; i < MAX_SCENES; i++) {
                         Dalie64.DcaApp.Scenes.Scene _scene = this.Scenes[i];
                         _scene.KnxSceneNumber = i + 1;
                         _scene.Items.Clear();
                     }
-                }));
+                });
 
                 // now the item properties
                 int _lastSceneIndex = -1;
@@ -2009,7 +2009,7 @@ namespace Dalie64.DcaApp {
                         // Byte 1 is a combined item number. Values below MAX_GROUP_COUNT are
                         // groups. Higher values are ECG index plus MAX_GROUP_COUNT. Values past
                         // the last ECG are skipped.
-                        int _itemNumber = bytesItem[1] & 0xFF;
+                        int _itemNumber = bytesItem[1];
                         if (_itemNumber < Group.MAX_GROUP_COUNT) {
                             _ctrlItem = Groups[_itemNumber];
                         }
@@ -2027,7 +2027,7 @@ namespace Dalie64.DcaApp {
                         }
                         Dalie64.DcaApp.Scenes.SceneItem sceneItem = new Dalie64.DcaApp.Scenes.SceneItem() {
                             Item = _ctrlItem,
-                            SettingFlag = (Dalie64.DcaApp.Scenes.SettingFlags)(byte)(bytesItem[7] & 7),
+                            SettingFlag = (Dalie64.DcaApp.Scenes.SettingFlags)(bytesItem[7] & 7),
                             Value = bytesItem[2]
                         };
                         _colorType = sceneItem.ActiveColorType;
@@ -2038,7 +2038,7 @@ namespace Dalie64.DcaApp {
                             scene.Items.Add(sceneItem);
                         });
                     }
-                    else if ((_index & 0xFF) == 0xFF) // end marker read. Stop reading properties
+                    else if (_index == 0xFF) // end marker read. Stop reading properties
                     {
                         break;
                     }
@@ -2138,7 +2138,7 @@ namespace Dalie64.DcaApp {
                 bool duplActionsFound = false;
                 progressIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_CONNECTDEVICE", "Connecting to device..."));
                 using (MemoryStream memItem = new MemoryStream(itemBits)) {
-                    for (int ef = 0; ef < Dalie64.DcaApp.DeviceWrapper.MAX_EFFECTS; ++ef) {
+                    for (int ef = 0; ef < MAX_EFFECTS; ++ef) {
                         Dalie64.DcaApp.Effects.Effect _eff = this.Effects[ef];
                         modeBits[ef] = _eff.Mode; // write efect mode, even if there are not steps configured
                         foreach (Dalie64.DcaApp.Effects.EffectStep _step in _eff.Steps) {
@@ -2174,7 +2174,7 @@ namespace Dalie64.DcaApp {
                 connection.WriteProperty(PropertyType.PropertyTypeEFX_Step, itemBits, (ushort)nTotal);
                 progressIndicator.ShowProgress(80, null);
                 System.Threading.Thread.Sleep(500);
-                connection.WriteProperty(PropertyType.PropertyTypeEFX_Mode, modeBits, Dalie64.DcaApp.DeviceWrapper.MAX_EFFECTS);
+                connection.WriteProperty(PropertyType.PropertyTypeEFX_Mode, modeBits, MAX_EFFECTS);
                 progressIndicator.ShowProgress(95, null);
                 return true;
             }
@@ -2200,7 +2200,7 @@ namespace Dalie64.DcaApp {
                 progressIndicator.ShowProgress(_progress, XmlLangDictionary.Get("PROGRESS_READEFFECTS", "Read Effects..."));
 
                 // read foreground properties first, so flags are correct to store directly
-                byte[] modes = theConnection.ReadProperty(PropertyType.PropertyTypeEFX_Mode, Dalie64.DcaApp.DeviceWrapper.MAX_EFFECTS);
+                byte[] modes = theConnection.ReadProperty(PropertyType.PropertyTypeEFX_Mode, MAX_EFFECTS);
                 if (modes == null) {
                     return;
                 }
@@ -2209,21 +2209,21 @@ namespace Dalie64.DcaApp {
                 }
 
                 // clear collections to overwrite
-                UIAction.DoInvoke(new Action(() => {
-                    for (int i = 0; i < Dalie64.DcaApp.DeviceWrapper.MAX_EFFECTS; i++) {
+                UIAction.DoInvoke(() => {
+                    for (int i = 0; i < MAX_EFFECTS; i++) {
                         this.Effects[i].Steps.Clear();
                     }
-                }));
+                });
 
                 int _lstEffIndex = -1;
-                for (UInt16 i = 1; i <= Dalie64.DcaApp.DeviceWrapper.MAX_EFFECT_STEPS; i++) {
+                for (UInt16 i = 1; i <= MAX_EFFECT_STEPS; i++) {
                     byte[] bytesItem = theConnection.ReadProperty(PropertyType.PropertyTypeEFX_Step, i, 1);
                     if (bytesItem == null || bytesItem.Length != DeviceConnection.ByteCount(PropertyType.PropertyTypeEFX_Step)) {
                         break; // error or size does not match
                     }
                     int _index = bytesItem[0];
 
-                    if (_index < Dalie64.DcaApp.DeviceWrapper.MAX_EFFECTS) {
+                    if (_index < MAX_EFFECTS) {
                         Dalie64.DcaApp.Effects.Effect efx = this.Effects[_index];
 
                         if (_lstEffIndex != _index) {
@@ -2233,7 +2233,7 @@ namespace Dalie64.DcaApp {
                         }
                         ColorValueType _colorType = ColorValueType.NoColor;
                         ControllerItem _item = null;
-                        int _etsIndex = bytesItem[1] & 0xff;
+                        int _etsIndex = bytesItem[1];
                         if (_etsIndex < Group.MAX_GROUP_COUNT) {
                             _item = this.Groups[_etsIndex];
                         }
@@ -2249,7 +2249,7 @@ namespace Dalie64.DcaApp {
                         }
                         Dalie64.DcaApp.Effects.EffectStep _step = new Dalie64.DcaApp.Effects.EffectStep {
                             Item = _item,
-                            SettingFlag = (Dalie64.DcaApp.Scenes.SettingFlags)(byte)(bytesItem[7] & 7),
+                            SettingFlag = (Dalie64.DcaApp.Scenes.SettingFlags)(bytesItem[7] & 7),
                             Value = bytesItem[2]
                         };
                         _colorType = _step.ActiveColorType;
@@ -2262,7 +2262,7 @@ namespace Dalie64.DcaApp {
                             efx.Steps.Add(_step);
                         });
                     }
-                    else if ((_index & 0xFF) == 0xFF) // end marker read. Stop reading properties
+                    else if (_index == 0xFF) // end marker read. Stop reading properties
                     {
                         break;
                     }
@@ -2296,20 +2296,20 @@ namespace Dalie64.DcaApp {
                 byte[] bytesColourC_Assign = theConnection.ReadProperty(PropertyType.PropertyTypeColourC_Assign, MAX_TEMPLATES);
                 if (bytesColourC_Assign != null && DeviceConnection.ByteCountTotal(PropertyType.PropertyTypeColourC_Assign) == bytesColourC_Assign.Length)  {
                     // clear collections to overwrite
-                    UIAction.DoInvoke(new Action(() => {
+                    UIAction.DoInvoke(() => {
                         foreach (Dalie64.DcaApp.Templates.Tpl item in Templates) {
                             item.Commands.Clear();
                             item.Members.Clear();
                             item.Mode = Dalie64.DcaApp.Templates.TplMode.Enabled;
                             item.IsOverwritable = false;
                         }
-                    }));
+                    });
 
                     int _lstTplIndex = -1;
                     UInt16 pos = 1;
                     // Template commands are read 1-based, up to MAX_TPL_COMMANDS. Byte 0 is the
                     // template index and byte 1 is the function code.
-                    for (; pos <= DeviceWrapper.MAX_TPL_COMMANDS; pos++) {
+                    for (; pos <= MAX_TPL_COMMANDS; pos++) {
                         byte[] bytesItem= theConnection.ReadProperty(PropertyType.PropertyTypeColourC_Event, pos, 1);
                         if (bytesItem == null || bytesItem.Length != DeviceConnection.ByteCount(PropertyType.PropertyTypeColourC_Event)) {
                             break;      // error or size does not match
@@ -2340,9 +2340,9 @@ namespace Dalie64.DcaApp {
                                .notifyChanges()
                                ;
 
-                        UIAction.DoInvoke(new Action(() => {
+                        UIAction.DoInvoke(() => {
                             this.Templates[_idx].Commands.Add(_cmdObj);
-                        }));
+                        });
 
 
                         // Mode and overwritable are taken from the first command of each template.
@@ -2369,8 +2369,8 @@ namespace Dalie64.DcaApp {
                         }
                     }
 
-                    UIAction.DoInvoke(new Action(() => {
-                        for (int i = 0; i < DeviceWrapper.MAX_TEMPLATES; i++) {
+                    UIAction.DoInvoke(() => {
+                        for (int i = 0; i < MAX_TEMPLATES; i++) {
                             // Membership comes from the separate assign table, one slot per
                             // template.
                             mTemplateItems[i].SetMembers(bytesColourC_Assign, i);
@@ -2378,7 +2378,7 @@ namespace Dalie64.DcaApp {
                         }
                         UpdateTplCmdCount(mTemplateItems.Sum(t => t.Commands.Count), true);
                         HasDirtyTemplate = false;
-                    })); 
+                    }); 
                 }
             }
             catch (Exception _ex) {
@@ -3014,7 +3014,7 @@ namespace Dalie64.DcaApp {
             if (bytes.Length != DeviceConnection.ByteCountTotal(PropertyType.PropertyTypeGeneralFailure)) {
                 return;
             }
-            UIAction.DoInvoke(new Action(() => {
+            UIAction.DoInvoke(() => {
                 if (mReport == null) {
                     mReport = new Reports.Report(bytes);
                     NotifyPropertyChanged("Report");
@@ -3022,7 +3022,7 @@ namespace Dalie64.DcaApp {
                 else {
                     mReport.Refresh(bytes);
                 }
-            }));
+            });
 
             bytes = theConnection.ReadProperty(PropertyType.PropertyTypeTestResult, DevECG.MAX_ECG_COUNT);
             if (bytes.Length != DeviceConnection.ByteCountTotal(PropertyType.PropertyTypeTestResult)) {
@@ -3038,9 +3038,9 @@ namespace Dalie64.DcaApp {
                         ECG _ecg = this.ECGs[_dev.EtsIndex];
                         if (_ecg.IsAssigned && _ecg.DeviceEcg == _dev) {
                             Array.Copy(bytes, _num, itemBytes, 0, DeviceConnection.ByteCount(PropertyType.PropertyTypeTestResult));
-                            UIAction.DoInvoke(new Action(() => {
+                            UIAction.DoInvoke(() => {
                                 this.Report.addReportItem(i, _ecg.Index, _ecg.DisplayName, ref itemBytes);
-                            }));
+                            });
                         }
                     }
                 }
@@ -3954,8 +3954,8 @@ namespace Dalie64.DcaApp {
 
                             if (_rsp >= (byte)EasyReplaceResponse.DimmerSelectionActivated && _rsp <= (byte)EasyReplaceResponse.NoReplacementPossible) {
 
-                                String __key = Utils.GetEnumDescription(((EasyReplaceResponse)bytes[1]));
-                                theProgressIndicator.ShowMessageBox(XmlLangDictionary.Get(__key, __key), XmlLangDictionary.Get("DIALOG_CAPTION_INFO", "Information"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
+                                String _key = Utils.GetEnumDescription((EasyReplaceResponse)_rsp);
+                                theProgressIndicator.ShowMessageBox(XmlLangDictionary.Get(_key, _key), XmlLangDictionary.Get("DIALOG_CAPTION_INFO", "Information"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
                             }
                             else {
                                 byte[] bytes2 = _connection.ReadProperty(PropertyType.PropertyTypeEVG_Static, DevECG.MAX_ECG_COUNT);
@@ -4025,8 +4025,8 @@ namespace Dalie64.DcaApp {
 
             XmlElement _node = _xmlDoc.CreateElement(XML_NODE_GROUPS);
             _root.AppendChild(_node);
-            foreach (Dalie64.DcaApp.Group _grp in this.Groups) {
-                if (_grp.Index < Dalie64.DcaApp.Group.MAX_GROUP_COUNT) {
+            foreach (Group _grp in this.Groups) {
+                if (_grp.Index < Group.MAX_GROUP_COUNT) {
                     XmlNode _gNode = _grp.ToXml(this, _xmlDoc);
                     if (_gNode != null) {
                         _node.AppendChild(_gNode);
